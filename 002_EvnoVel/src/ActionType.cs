@@ -1,5 +1,3 @@
-using Norroro.Modules.Application.ApplicationWebService;
-
 namespace EvnoVel
 {
     /// <summary>

@@ -502,6 +502,33 @@ namespace EvnoVel
         }
 
         /// <summary>
+        /// As the popup overload, and the click is routed to button_Click through the node stored
+        /// under the button's DescriptionText. A quick button's tag carries "H" and the build
+        /// counter, which is how ResetToolbarStatus finds it.
+        /// </summary>
+        private void SetButtonStatus(Menu node, CommandBarButton button, bool disable, bool forHotToolbarDisplay)
+        {
+            button.Caption = node.GetAttribute("Caption");
+            button.Tag = forHotToolbarDisplay ? node.GetAttribute("Name") + "H" + Create_UI_Time.ToString() : node.GetAttribute("Name");
+            button.BeginGroup = ((node.GetAttribute("BeginGroup") == IsBeginGroup) ? true : false);
+            button.Enabled = (!disable);
+            if (disable)
+            {
+                button.TooltipText = MessageResource.RestartOutlook;
+            }
+
+            button.Click += button_Click;
+            menuControlTable.Add(button.DescriptionText, node);
+
+            SetMenuAndToolbarVisible(node);
+            if ((!string.IsNullOrEmpty(node.GetAttribute("DisplayChangedOnContextSwitch")) && node.GetAttribute("DisplayChangedOnContextSwitch").Equals(IsDisplay)) && forHotToolbarDisplay)
+            {
+                ToolbarItemsTableOnSwitch.Add(button.DescriptionText, node);
+            }
+            button.Visible = ((node.GetAttribute("Visible") == IsDisplay) ? true : false);
+        }
+
+        /// <summary>
         /// Routes a click through the node stored under the control's DescriptionText. Clicks from
         /// controls missing from the table do nothing. Any exception is logged and swallowed, so
         /// the host never sees it.

@@ -7,6 +7,12 @@ namespace EvnoVel {
         private Globals() {
         }
         
+        private static ThisAddIn _ThisAddIn;
+        
+        private static ThisRibbonCollection _ThisRibbonCollection;
+        
+        private static ThisFormRegionCollection _ThisFormRegionCollection;
+        
         internal static ThisAddIn ThisAddIn {
             get {
                 return _ThisAddIn;

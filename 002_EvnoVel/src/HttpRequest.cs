@@ -143,7 +143,7 @@ namespace EvnoVel
                 return IsSessionActiveBySessionDetails(address);
             }
 
-            string url = string.Format("https://{0}/Mvc/Framework/Authentication.mvc/SessionStatus", address);
+            string url = string.Format("{0}{1}/Mvc/Framework/Authentication.mvc/SessionStatus", WELLERIOManager.ConfigInfo.GetAttribute("UseSSL"), address);
 
             try
             {
@@ -181,7 +181,7 @@ namespace EvnoVel
 
         private bool IsSessionActiveBySessionDetails(string address)
         {
-            string url = String.Format("https://{0}/Mvc/Framework/Authentication.mvc/SessionDetails", address);
+            string url = String.Format("{0}{1}/Mvc/Framework/Authentication.mvc/SessionDetails", WELLERIOManager.ConfigInfo.GetAttribute("UseSSL"), address);
             try
             {
                 // Send request.
@@ -524,4 +524,17 @@ namespace EvnoVel
         }
     }
 
+    namespace Common
+    {
+        /// <summary>
+        /// Values shared by the add-in's HTTP requests.
+        /// </summary>
+        public static class UrlRequest
+        {
+            /// <summary>
+            /// The product token that starts the user agent, before the add-in's version.
+            /// </summary>
+            public const string AgentPostfix = "MSOutlookExtension";
+        }
+    }
 }

@@ -30,6 +30,25 @@ namespace EvnoVel
         }
 
         /// <summary>
+        /// Creates the browser, joins it to the pool and opens the url when one is given.
+        /// </summary>
+        /// <param name="url"></param>
+        public IEbrowser(string url)
+        {
+            Browser = new InternetExplorer();
+            Browser.DocumentComplete += BrowserComplete;
+            Browser.BeforeNavigate2 += BrowserBeforeNavigate;
+            Browser.NavigateError += BrowserNavigateError;
+            Browser.OnQuit += Close;
+            pool.Add(this);
+
+            if (!string.IsNullOrEmpty(url))
+            {
+                Navigate(url);
+            }
+        }
+
+        /// <summary>
         /// Occurs when the window of this object is about to be closed.
         /// </summary>
         public event CloseHandler OnClose;

@@ -73,8 +73,7 @@ namespace EvnoVel
         {
             string configPath = Utils.GetAppPath() + "Norroro MS Outlook Extension.dll";
             var config = ConfigurationManager.OpenExeConfiguration(configPath);
-            var section = config.Sections["log4net"];
-            string logInfo = section.SectionInformation.GetRawXml();
+            string logInfo = Utils.GetRawXml(config, "log4net");
             // Every occurrence of the placeholder user token is replaced with the Windows user
             // name.
             logInfo = logInfo.Replace("Last-Norroro-User",username);
@@ -91,8 +90,7 @@ namespace EvnoVel
             {
                 string configPath = Utils.GetAppPath() + "Norroro MS Outlook Extension.dll";
                 var config = ConfigurationManager.OpenExeConfiguration(configPath);
-                var section = config.Sections["log4net"];
-                logInfo = section.SectionInformation.GetRawXml();
+                logInfo = Utils.GetRawXml(config, "log4net");
                 logInfo = logInfo.Replace("Last-Norroro-User", currentUser);
             }
             return logInfo;

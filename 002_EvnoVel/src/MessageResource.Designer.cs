@@ -71,6 +71,12 @@ namespace EvnoVel {
             }
         }
         
+        internal static string ConnectingToNorroro {
+            get {
+                return ResourceManager.GetString("ConnectingToNorroro", resourceCulture);
+            }
+        }
+        
         internal static string ContactDisabled {
             get {
                 return ResourceManager.GetString("ContactDisabled", resourceCulture);

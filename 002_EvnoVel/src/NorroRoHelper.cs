@@ -340,6 +340,71 @@ namespace EvnoVel
 		}
 
 		/// <summary>
+		/// Posts the parameters to a page in a new browser window, sized for Send Contacts.
+		/// </summary>
+		public void Navigate(string url, Hashtable parameters)
+		{
+			Navigate(url, parameters, false, string.Empty);
+		}
+
+		/// <summary>
+		/// Posts the parameters to a page in a new browser window, sized for Send Calendar when
+		/// isCalendar is true, else for Send Contacts. A request type is appended to the URL when
+		/// one is given. Closing the window saves what the page returned, through Browser_Close.
+		/// </summary>
+		public void Navigate(string url, Hashtable parameters, bool isCalendar, string requestType)
+		{
+			browser = new IEbrowser();
+			if (isCalendar)
+				browser.SetBrowserSize(WELLERIOManager.SendCalendarDisplayWidth, WELLERIOManager.SendCalendarDisplayHeight);
+			else
+				browser.SetBrowserSize(WELLERIOManager.SendContactDisplayWidth, WELLERIOManager.SendContactDisplayHeight);
+			browser.SetBrowserWindowStyle(false);
+			browser.OnClose += new IEbrowser.CloseHandler(Browser_Close);
+			browser.OnNavigateError += new IEbrowser.NavigateErrorHandler(Browser_NavigateError);
+
+			if (!string.IsNullOrEmpty(requestType))
+			{
+				url = Utils.AppendRequestTypeInURL(requestType, url);
+			}
+			browser.Navigate(url, parameters);
+			browser.Show();
+		}
+
+		/// <summary>
+		/// Sends the mail to Norroro to be logged as a contact note. The login page is loaded
+		/// first, hidden; Complete2 then posts emailParam to url, and opens contactNoteUrl with
+		/// noteParam for the addresses that match no contact.
+		/// </summary>
+		public void SendToNorroro(string url, string contactNoteUrl, Hashtable emailParam, Hashtable noteParam)
+		{
+			loginurl = WELLERIOManager.GetURL(Constant.PreLoginUrlStr);
+			connectUrl = WELLERIOManager.GetURL(url);
+			this.contactNoteUrl = WELLERIOManager.GetURL(contactNoteUrl);
+			postData = emailParam;
+			postData1 = noteParam;
+
+			browser = new IEbrowser();
+			browser.SetBrowserWindowStyle(false);
+			browser.OnComplete += new IEbrowser.CompleteHandler(this.Complete2);
+			browser.Navigate(loginurl, new Hashtable());
+		}
+
+		/// <summary>
+		/// Creates the browser for a menu page, sized from the menu's DisplayWidth and
+		/// DispalyHeight, with the close, error and upload handlers attached.
+		/// </summary>
+		private IEbrowser SetupIEBrower(Menu menu)
+		{
+			IEbrowser ie = new IEbrowser();
+			ie.SetBrowserSize(int.Parse(menu.GetAttribute("DisplayWidth")), int.Parse(menu.GetAttribute("DispalyHeight")));
+			ie.OnClose += new IEbrowser.CloseHandler(Browser_Close);
+			ie.OnNavigateError += new IEbrowser.NavigateErrorHandler(Browser_NavigateError);
+			ie.OnBeforeNavigate += new IEbrowser.BeforeNavigateHandler(Browser_OnBeforeNavigate);
+			return ie;
+		}
+
+		/// <summary>
 		/// Completion handler for prelogin with no form data. It acts only while the URL contains
 		/// the prelogin path. IndexOf &gt; 0 means a match at index 0 is not counted.
 		/// </summary>
@@ -409,6 +474,22 @@ namespace EvnoVel
 					logger.BasicLog("Login Failed: " + loginurl);
 					browser.Quit();
 				}
+			}
+		}
+
+		/// <summary>
+		/// Completion handler for prelogin with an attachment upload: the login step is Complete1's,
+		/// and each later page may start the upload.
+		/// </summary>
+		public void CompleteForUpload(Object sender, ref object e)
+		{
+			if (browser.GetURL().IndexOf(Constant.PreLoginUrlStr) > 0)
+			{
+				Complete1(sender, ref e);
+			}
+			else
+			{
+				Browser_OnComplete(sender, ref e);
 			}
 		}
 
@@ -1044,6 +1125,58 @@ namespace EvnoVel
                 return string.Empty;
             }
             return username.Substring(intAt + 1);
+        }
+
+        /// <summary>
+        /// Opens the identity provider's sign-in for the domain of the user name. The add-in's own
+        /// requests take over the session once the browser reaches the cookies page.
+        /// </summary>
+        public void NavigateToSingleSignon()
+        {
+            if (string.IsNullOrEmpty(_address))
+            {
+                _address = WELLERIOManager.UserInfo.GetAttribute("Address");
+            }
+            if (string.IsNullOrEmpty(_username))
+            {
+                _username = WELLERIOManager.UserInfo.GetAttribute("Username");
+            }
+
+            browser = new IEbrowser();
+            browser.SetBrowserWindowStyle(false);
+            browser.OnComplete += new IEbrowser.CompleteHandler(this.CompleteSingleSignon);
+            browser.Navigate(WELLERIOManager.ConfigInfo.GetAttribute("UseSSL") + _address + Constant.LaunchOpenIDConnectUrl + GetAddress(_username));
+            browser.Show();
+        }
+
+        /// <summary>
+        /// On the cookies page, whose "cookies" field holds the session cookies as "name=value;
+        /// name2=value2", the session is copied to HttpRequest and the extension initialized. The
+        /// add-in is enabled only when the answer's status is Ok.
+        /// </summary>
+        private void CompleteSingleSignon(object sender, ref object e)
+        {
+            string url = browser.GetURL();
+            logger.ExtendLog("CompleteSingleSignon Handler Called with URL:" + url);
+            if (url.IndexOf(Constant.OpenIDConnectNorroroCookiesUrl, StringComparison.OrdinalIgnoreCase) > 0)
+            {
+                HttpRequest.CookieContainer = new System.Net.CookieContainer();
+                HttpRequest.CookieContainer.SetCookies(new Uri(new Uri(url), "/"), browser.GetElementValue("cookies").Replace(';', ','));
+                browser.Quit();
+
+                HttpRequest request = new HttpRequest();
+                LoginInfo loginInfo = request.InitializeMicrosoftOutlookExtension(WELLERIOManager.ConfigInfo.GetAttribute("UseSSL") + _address + Constant.InitializeMicrosoftOutlookExtensionUrl);
+                if (loginInfo != null)
+                {
+                    WELLERIOManager.SetUserInfo(loginInfo);
+                    if (loginInfo.Status == LoginInfo.LoginStatus.Ok)
+                    {
+                        WELLERIOManager.IsAddInDisabled = false;
+                        Globals.ThisAddIn.LoadMenu();
+                        Globals.ThisAddIn.ReloadRibbon();
+                    }
+                }
+            }
         }
 	}
 }

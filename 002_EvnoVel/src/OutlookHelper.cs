@@ -187,7 +187,7 @@ namespace EvnoVel
 
             Outlook.ItemProperties prop = item.ItemProperties;
             Outlook.UserProperties useProp = item.UserProperties;
-            List<string> keys = node.GetAttributeKeys();
+            IEnumerator keys = node.GetAttributeKeys();
 
             int len = "business/".Length;
             IEnumerator children = node.GetChildren();
@@ -594,7 +594,7 @@ namespace EvnoVel
         public static bool CompareCalendarItem(DomNode node, Outlook.AppointmentItem item)
         {
             Outlook.ItemProperties prop = item.ItemProperties;
-            List<string> keys = node.GetAttributeKeys();
+            IEnumerator keys = node.GetAttributeKeys();
 
             foreach (string key in ImportCalendarMap.Keys)
             {
@@ -621,7 +621,7 @@ namespace EvnoVel
         {
             Outlook.ItemProperties prop = item.ItemProperties;
             Outlook.UserProperties p = item.UserProperties;
-            List<string> keys = node.GetAttributeKeys();
+            IEnumerator keys = node.GetAttributeKeys();
 
             foreach (string key in ImportCalendarMap.Keys)
             {

@@ -17,6 +17,21 @@ namespace EvnoVel
     public partial class ThisAddIn
     {
         #region members  
+
+        private Logger _logger = new Logger(typeof(ThisAddIn));
+
+        /// <summary>
+        /// Static, so that CommandToolbar reaches the manager through ThisAddIn.WellerioManager.
+        /// </summary>
+        public static WELLERIOManager WellerioManager;
+
+        /// <summary>
+        /// CommandToolbar on Outlook 2007, whose explorer has no ribbon, else RibbonToolbar.
+        /// </summary>
+        private IToolbar _toolbar;
+        private Ribbon _ribbon;
+        private string _urlImportContact;
+        private string _urlImportCalendarItem;
        
         public bool IsDisabled
         {
@@ -636,6 +651,53 @@ namespace EvnoVel
 
         #endregion
         #region Event handler
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            try
+            {
+                this._logger.BasicLog("******************* Start add-in execution. ********************");
+
+                // The settings come first: the login, the menus and the imports all read them.
+                WellerioManager = new WELLERIOManager();
+                WELLERIOManager.CheckForRegistry();
+                WellerioManager.GetUrlOfGetItemFromNorroro();
+                // The Outlook 2007 toolbar imports through these, as the ribbon's menus set them.
+                this._urlImportContact = WELLERIOManager.ContactUrl;
+                this._urlImportCalendarItem = WELLERIOManager.CalendarItemUrl;
+
+                // The toolbar is created before the login, which may open Options and reload the
+                // menus through it.
+                if (IsOutlook2007)
+                {
+                    this._toolbar = new CommandToolbar();
+                }
+                else
+                {
+                    this._toolbar = new RibbonToolbar();
+                }
+
+                WellerioManager.Init_WELLERIO();
+                LoadMenu();
+
+                Outlook.Explorer explorer = this.Application.ActiveExplorer();
+                explorer.FolderSwitch += ActiveExplorerFolderSwitch;
+                if (IsOutlook2007)
+                {
+                    // Outlook 2007 shows the command bars, whose per-folder visibility is reset here.
+                    explorer.FolderSwitch += () => ((CommandToolbar)this._toolbar).ResetToolbarStatus(explorer.CurrentFolder.DefaultItemType);
+                }
+                ((Outlook.ApplicationEvents_11_Event)this.Application).Quit += App_Quit;
+
+                var thread = new System.Threading.Thread(BackRun) { IsBackground = true };
+                thread.Start();
+            }
+            catch (System.Exception ex)
+            {
+                this._logger.ExtendLog("ThisAddIn_Startup Exception");
+                this._logger.ExceptionLog(ex);
+            }
+        }
+
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
             try

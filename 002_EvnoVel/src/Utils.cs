@@ -138,7 +138,7 @@ namespace EvnoVel
       // registry copy is always used.
       if (string.IsNullOrEmpty(xmlstring))
       {
-        xmlstring = ConfigurationManager.OpenExeConfiguration(GetAppPath() + "Norroro MS Outlook Extension.dll").Sections[name].SectionInformation.GetRawXml();
+        xmlstring = GetRawXml(ConfigurationManager.OpenExeConfiguration(GetAppPath() + "Norroro MS Outlook Extension.dll"), name);
         registryHelper.Save("ConfigXml", xmlstring);
       }
 
@@ -160,10 +160,26 @@ namespace EvnoVel
     public static void SetLogFile(string lastFile, string newFile)
     {
       Configuration config = ConfigurationManager.OpenExeConfiguration(GetAppPath() + "Norroro MS Outlook Extension.dll");
-      string rawXml = config.Sections["log4net"].SectionInformation.GetRawXml();
+      string rawXml = GetRawXml(config, "log4net");
       // A plain text replace, so every occurrence of lastFile in the section changes.
       config.Sections["log4net"].SectionInformation.SetRawXml(rawXml.Replace(lastFile, newFile));
       config.Save();
+    }
+
+    /// <summary>
+    /// Mono keeps no raw XML for a section it does not deserialize itself, so the section is then
+    /// read from the config file.
+    /// </summary>
+    public static string GetRawXml(Configuration config, string name)
+    {
+      string xml = config.Sections[name].SectionInformation.GetRawXml();
+      if (xml == null)
+      {
+        System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+        doc.Load(config.FilePath);
+        xml = doc.DocumentElement[name].OuterXml;
+      }
+      return xml;
     }
 
     public static string GetAppPath()
@@ -254,7 +270,7 @@ namespace EvnoVel
       {
         MessageBox.Show(message, Constant.WellerioMsgTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
       }
-      else if (iconType == IconType.Icon_Information)
+      else if (iconType == IconType.Icon_Info)
       {
         MessageBox.Show(message, Constant.WellerioMsgTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
       }
@@ -270,7 +286,7 @@ namespace EvnoVel
       {
         MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
       }
-      else if (iconType == IconType.Icon_Information)
+      else if (iconType == IconType.Icon_Info)
       {
         MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
       }
@@ -287,7 +303,7 @@ namespace EvnoVel
         return MessageBox.Show(message, Constant.WellerioMsgTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
       }
 
-      if (buttonType == ButtonType.Button_YES_NO)
+      if (buttonType == ButtonType.Button_Yes_No)
       {
         return MessageBox.Show(message, Constant.WellerioMsgTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
       }
