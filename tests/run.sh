@@ -14,6 +14,8 @@ trap 'kill $xvfb; rm -f "$display"' EXIT
 while [ ! -s "$display" ]; do sleep 0.1; done
 export DISPLAY=":$(cat "$display")"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# A fresh user profile: the add-in keeps its settings in Mono's per-user registry (~/.mono/registry).
+export HOME="$(mktemp -d)"
 passed=0 failed=0
 for project in tests/*/*.csproj; do
     name=$(basename "$project" .csproj)
