@@ -517,6 +517,12 @@ namespace EvnoVel
                 button.TooltipText = MessageResource.RestartOutlook;
             }
 
+            // A configured link key becomes its address, as RibbonToolbar.SetMenuParameter does.
+            if (!string.IsNullOrEmpty(node.GetAttribute("ConnectUrl")) && Constant.MenuLinkTable.Contains(node.GetAttribute("ConnectUrl")))
+            {
+                node.SetAttribute("ConnectUrl", Constant.MenuLinkTable[node.GetAttribute("ConnectUrl")].ToString());
+            }
+
             button.Click += button_Click;
             menuControlTable.Add(button.DescriptionText, node);
 
@@ -739,6 +745,12 @@ namespace EvnoVel
                 }
                 else
                 {
+                    // The read-mail numbers order the inspector's From Email menu, as on the ribbon.
+                    if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInMailInspector")) && Int32.Parse(node.GetAttribute("DisplayInMailInspector")) >= 1)
+                    {
+                        ThisAddIn.ToolbarItemsTableForReadMail.Add(Int32.Parse(node.GetAttribute("DisplayInMailInspector")), node);
+                    }
+
                     if (!string.IsNullOrEmpty(node.GetAttribute("MenuLevel")) && node.GetAttribute("MenuLevel").Equals(menuLevel_2))
                     {
                         // Option and About ignore the disabled state in the menu only. Their

@@ -38,8 +38,7 @@ namespace EvnoVel
             {
                 this.name = value;
             }
-
-            if (name.Equals("nodetext"))
+            else if (name.Equals("nodetext"))
             {
                 this.text = value;
             }

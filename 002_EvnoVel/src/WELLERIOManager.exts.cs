@@ -421,6 +421,9 @@ namespace EvnoVel
                 case LoginInfo.LoginStatus.PasswordChangeRequired:
                     Utils.ShowMessage(MessageResource.PasswordChangeRequired, IconType.Icon_Warning);
                     break;
+                case LoginInfo.LoginStatus.ModuleNotLoaded:
+                    Utils.ShowMessage(MessageResource.NoLicensed, IconType.Icon_Warning);
+                    break;
                 case LoginInfo.LoginStatus.LoginNotValid:
                 case LoginInfo.LoginStatus.ZoneSwitchRequest:
                 case LoginInfo.LoginStatus.SecondFactorAuthentication:
@@ -583,7 +586,7 @@ namespace EvnoVel
 
         public static void SetUserInfo(LoginInfo loginInfo)
         {
-            SetBoolUserInfo("blnSDModuleEnabled", loginInfo.ModuleEnabled);
+            SetBoolUserInfo("blnSDModuleEnabled", loginInfo.ServiceDeskEnabled);
             SetBoolUserInfo("blnTechSchedEnabled", loginInfo.TechScheduleEnabled);
             SetBoolUserInfo("blnProjectEnabled", loginInfo.ProjectEnabled);
             SetBoolUserInfo("blnAcctOwnPolicy", loginInfo.AccountOnly);

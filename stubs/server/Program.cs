@@ -245,6 +245,7 @@ namespace NorroroServer
                 r.User = user;
                 value = "Y";
                 r.Detail = "session";
+                KeepSession(r);
             }
             else
             {
@@ -334,7 +335,8 @@ namespace NorroroServer
                 Send(r, Page("Single Sign-On", "<p>You are not signed in.</p>"));
                 return;
             }
-            string id = SessionId(r);
+            // A code just given starts a new session, which replaces any the browser held.
+            string id = r.F[SessionCookie] ?? SessionId(r);
             Send(r, Page("Single Sign-On", "<p>Signed in as " + H(r.User) + ".</p>" + Hidden(SessionCookie, id) + Hidden("cookies", SessionCookie + "=" + id)));
         }
 
@@ -365,6 +367,14 @@ namespace NorroroServer
             return id != null && sessions.TryGetValue(id, out user) ? user : null;
         }
 
+        /// <summary>A session posted as a form field becomes the browser's cookie, as a sign-in's does,
+        /// so that the pages the browser goes on to (redirects, GETs) are in the session too.</summary>
+        static void KeepSession(Req r)
+        {
+            Cookie cookie = r.Ctx.Request.Cookies[SessionCookie];
+            if (cookie == null || cookie.Value == string.Empty) r.Ctx.Response.Headers.Add("Set-Cookie", SessionCookie + "=" + SessionId(r) + "; path=/");
+        }
+
         static void StartSession(Req r)
         {
             string id = Guid.NewGuid().ToString("N");
@@ -377,7 +387,11 @@ namespace NorroroServer
         static string Auth(Req r)
         {
             string user = SessionUser(r);
-            if (user != null) return r.User = user;
+            if (user != null)
+            {
+                KeepSession(r);
+                return r.User = user;
+            }
             if (r.Q("username") != string.Empty && CheckLogin(r).Valid)
             {
                 StartSession(r);

@@ -300,5 +300,14 @@ namespace EvnoVel.Tests
             server.WaitForExit();
             Directory.Delete(Folder, true);
         }
+
+        /// <summary>
+        /// Leaves a form to the code, unanswered and open (e.g. the progress bar, which has no
+        /// close box).
+        /// </summary>
+        public void Leave(Form form)
+        {
+            OnUi(() => seen.Add(form));
+        }
     }
 }
