@@ -6,7 +6,8 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build all.slnx -nologo -v q
 bash stubs/windows/setup.sh
-export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/windows${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# Mono's X input method support can crash in XFilterEvent when dialogs open and close quickly.
+export MONO_WINFORMS_XIM_STYLE=disabled MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/windows${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 display=$(mktemp)
 Xvfb -displayfd 3 -noreset -screen 0 1280x1024x24 3>"$display" 2>/dev/null &
 xvfb=$!

@@ -130,6 +130,13 @@ namespace EvnoVel.Tests
             {
                 throw new InvalidOperationException("The add-in did not start.", error);
             }
+
+            // The progress bar has no close box: the user waits for it, and so do the tests.
+            Leave((Form)typeof(ATProgressBar).GetField("progressBar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(WELLERIOManager.ProgressRun));
+            // The start-up's background run checks the config, then imports unless the add-in is
+            // disabled: it is let finish, so that no import of its own comes in a test that enables it.
+            WaitFor(() => ServerLog.Any(l => l.StartsWith("Config ")), "the start-up's config check");
+            Thread.Sleep(500);
         }
 
         /// <summary>

@@ -25,22 +25,12 @@ namespace EvnoVel.Tests
     public class PageTests
     {
         private const string Desk = "/norroro/views/ServiceDesk/ServiceDeskTicket/";
-        private static bool settled;
         private readonly AddInFixture fixture;
         private readonly int mark;
 
         public PageTests(AddInFixture fixture)
         {
             this.fixture = fixture;
-            if (!settled)
-            {
-                // The start-up's background run checks the config, then imports unless the add-in
-                // is disabled: it is let finish first, so that no import of its own comes in here.
-                AddInFixture.WaitFor(() => fixture.ServerLog.Any(l => l.StartsWith("Config ")), "the start-up's config check");
-                System.Threading.Thread.Sleep(500);
-                settled = true;
-            }
-
             mark = fixture.ServerLog.Count;
             fixture.OnUi(() => { WELLERIOManager.IsAddInDisabled = false; fixture.AddIn.ReloadRibbon(); });
         }

@@ -25,12 +25,6 @@ namespace EvnoVel.Tests
         public SyncTests(AddInFixture fixture)
         {
             this.fixture = fixture;
-            // The progress bar has no close box: the user waits for it, and so does the test.
-            fixture.Leave((Form)typeof(ATProgressBar).GetField("progressBar", Any).GetValue(WELLERIOManager.ProgressRun));
-            // The start-up's background run ends right after its config refresh; enabled before
-            // that, it would import too, alongside the test.
-            AddInFixture.WaitFor(() => fixture.ServerLog.Any(l => l.StartsWith("Config ")), "the start-up's config refresh");
-            System.Threading.Thread.Sleep(100);
             fixture.OnUi(() => { WELLERIOManager.IsAddInDisabled = false; fixture.AddIn.ReloadRibbon(); });
             AddInFixture.WaitFor(() => !WELLERIOManager.IsItemProcess, "no import under way");
         }
