@@ -1,8 +1,8 @@
 // Stand-in: Internet Explorer's automation object (namespace SHDocVw, ieframe.dll) and the parts of its
 // document model (namespace mshtml, mshtml.dll) the add-in reads. Pages are fetched over HTTP
 // (redirects followed, cookies kept for the process); the document offers the page's <input> and
-// <script> elements; the window is a plain form showing the page's text, and closing it quits the
-// browser. Scripts are not run: execScript only logs what it is asked.
+// <script> elements; the window is a plain form showing the page's text, and closing it (its Close
+// button) quits the browser. Scripts are not run: execScript only logs what it is asked.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -336,8 +336,12 @@ namespace SHDocVw
                     window = new Form { StartPosition = FormStartPosition.CenterScreen };
                     page = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
                     address = new TextBox { ReadOnly = true, Dock = DockStyle.Top };
+                    // On an X server without a window manager there is no title bar to close it by.
+                    Button close = new Button { Text = "Close", Dock = DockStyle.Bottom };
+                    close.Click += (sender, e) => close.FindForm().Close();
                     window.Controls.Add(page);
                     window.Controls.Add(address);
+                    window.Controls.Add(close);
                     window.FormClosed += (sender, e) =>
                     {
                         window = null;
