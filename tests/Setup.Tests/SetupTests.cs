@@ -13,7 +13,8 @@ public class SetupTests : IDisposable
 {
     const string Dialog = "Norroro MS Outlook Extension";
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-    readonly string temp = Path.Combine(Path.GetTempPath(), "setup-tests-" + Guid.NewGuid().ToString("N"));
+    // Capitals in the folder: the certificate's path must reach the custom action as given.
+    readonly string temp = Path.Combine(Path.GetTempPath(), "Setup-Tests-" + Guid.NewGuid().ToString("N"));
     readonly string cert;
     readonly List<Process> started = new List<Process>();
 

@@ -1,6 +1,7 @@
 // Stand-in for Windows Installer's managed custom-action runner: loads the assembly, creates its
 // [RunInstaller(true)] installers, gives each an InstallContext with the command line's parameters
-// (name=value) and calls Install then Commit (Rollback when Install throws), or Uninstall with /u.
+// (name=value, the value as given) and calls Install then Commit (Rollback when Install throws), or
+// Uninstall with /u.
 // Usage: mono InstallerHost.exe ASSEMBLY [/u] [name=value ...]
 using System;
 using System.Collections;
@@ -15,6 +16,9 @@ static class InstallerHost
     {
         bool uninstall = args.Contains("/u");
         var context = new InstallContext(null, args.Skip(1).Where(a => a != "/u").ToArray());
+        // Mono's InstallContext lowercases the values too; Windows Installer keeps them as given.
+        foreach (string arg in args.Skip(1).Where(a => a.Contains("=")))
+            context.Parameters[arg.Substring(0, arg.IndexOf('=')).TrimStart('/', '-')] = arg.Substring(arg.IndexOf('=') + 1);
         foreach (Type type in Assembly.LoadFrom(args[0]).GetTypes())
         {
             var attribute = (RunInstallerAttribute)Attribute.GetCustomAttribute(type, typeof(RunInstallerAttribute));
