@@ -215,7 +215,16 @@ namespace EvnoVel.Controls
 
                 // Only Ok enables the add-in; the other statuses leave it disabled as Init_WELLERIO
                 // does. A refused login keeps the form open and saves nothing.
+                bool loginOk = status == LoginInfo.LoginStatus.Ok && IsLoginUsable(LoginInfo.Instance);
+                bool wasEnabled = !WELLERIOManager.IsAddInDisabled;
                 WELLERIOManager.IsAddInDisabled = true;
+                // Disabled at once, as the enabling path below enables: only Options and About remain.
+                if (wasEnabled && !loginOk)
+                {
+                    Globals.ThisAddIn.LoadMenu();
+                    Globals.ThisAddIn.ReloadRibbon();
+                }
+
                 if (failure != null)
                 {
                     _logger.BasicLog("Options login failed: " + status);
@@ -225,7 +234,6 @@ namespace EvnoVel.Controls
                     }
                     return;
                 }
-                bool loginOk = status == LoginInfo.LoginStatus.Ok && IsLoginUsable(LoginInfo.Instance);
 
                 WELLERIOManager.ConfigInfo.SetAttribute("ConRefresh", Flag(checkBoxConRefresh));
                 WELLERIOManager.ConfigInfo.SetAttribute("ConRefreshLoad", Flag(checkBoxConRefreshLoad));

@@ -100,8 +100,7 @@ namespace EvnoVel.Tests
                     Host = new AddInHost(StoreFile, "16.0");
                     Host.Start();
                     StartupDialogs = Dialogs;
-                    XElement ribbon = Host.CustomUI(AddInHost.Explorer);
-                    StartupRibbon = ribbon.Descendants().Where(c => c.Name.LocalName == "button" || c.Name.LocalName == "menu").Where(c => c.AncestorsAndSelf().All(Host.IsVisible)).Select(c => (string)c.Attribute("id")).ToList();
+                    StartupRibbon = ShownRibbon();
                 }
                 catch (Exception e)
                 {
@@ -173,6 +172,14 @@ namespace EvnoVel.Tests
         public List<string> StartupDialogs { get; private set; }
 
         public List<string> StartupRibbon { get; private set; }
+
+        /// <summary>
+        /// The ids of the explorer ribbon's buttons and menus shown now (on the UI thread).
+        /// </summary>
+        public List<string> ShownRibbon()
+        {
+            return Host.CustomUI(AddInHost.Explorer).Descendants().Where(c => c.Name.LocalName == "button" || c.Name.LocalName == "menu").Where(c => c.AncestorsAndSelf().All(Host.IsVisible)).Select(c => (string)c.Attribute("id")).ToList();
+        }
 
         /// <summary>
         /// Queues the answers to the next dialogs, one each; an answer runs on the UI thread with

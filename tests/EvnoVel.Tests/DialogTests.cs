@@ -101,6 +101,35 @@ namespace EvnoVel.Tests
         }
 
         [Fact]
+        public void OptionsLoginEndingNotLicensedDisablesTheRibbonAtOnce()
+        {
+            Enable();
+            int invalidated = 0, dialogs = fixture.Dialogs.Count;
+            Action count = () => invalidated++;
+            fixture.Host.Invalidated += count;
+            Form options = null;
+            try
+            {
+                fixture.Answer(form =>
+                {
+                    options = form;
+                    AddInFixture.Fill(form, "textBoxPassword", AddInFixture.Password);
+                    AddInFixture.Click(form, "OK");
+                });
+                fixture.OnUi(() => fixture.Host.Press(AddInHost.Explorer, "OptionsButton"));
+                AddInFixture.WaitFor(() => options != null && options.IsDisposed, "Options to close");
+            }
+            finally
+            {
+                fixture.Host.Invalidated -= count;
+            }
+
+            Assert.Contains(NoLicensed, DialogsSince(dialogs).Last());
+            Assert.True(invalidated > 0);
+            Assert.Equal(new[] { "OptionsButton", "AboutButton" }, fixture.OnUi(() => fixture.ShownRibbon()));
+        }
+
+        [Fact]
         public void AboutShowsTheVersionAndItsSupportLinkOpensAMail()
         {
             string version = null, online = null;
@@ -228,6 +257,8 @@ namespace EvnoVel.Tests
                 AddInFixture.WaitFor(() => outlook.Dialogs.Any(d => d.Contains("restart Outlook")), "the restart notice");
                 Assert.Contains(outlook.Dialogs.Skip(count), d => d.Contains("server has changed"));
                 Assert.Empty(outlook.ContactIds());
+                // The login ended not licensed: the bars are rebuilt disabled but for Options and About.
+                Assert.Equal(new[] { "Menu Bar/Norroro", "Menu Bar/Norroro/Options...", "Menu Bar/Norroro/About..." }, outlook.Bars().Where(b => !b.EndsWith(" disabled")));
             });
         }
 
