@@ -47,12 +47,14 @@ namespace CustomAction
                     "/SILENT"
                 );
                 processStartInfo.CreateNoWindow = false;
-                Process process = new Process();
-                process.StartInfo = processStartInfo;
-                process.Start();
-                // Blocks until the older version is removed, so its files are gone before the new
-                // ones are installed.
-                process.WaitForExit();
+                using (Process process = new Process())
+                {
+                    process.StartInfo = processStartInfo;
+                    process.Start();
+                    // Blocks until the older version is removed, so its files are gone before the new
+                    // ones are installed.
+                    process.WaitForExit();
+                }
             }
 
             IntPtr pCertStore = IntPtr.Zero;
@@ -78,12 +80,14 @@ namespace CustomAction
                         "cryptext.dll,CryptExtAddSPC " + Context.Parameters["spcfile"]
                     );
                     processStartInfo.CreateNoWindow = false;
-                    Process process = new Process();
-                    process.StartInfo = processStartInfo;
-                    process.Start();
+                    using (Process process = new Process())
+                    {
+                        process.StartInfo = processStartInfo;
+                        process.Start();
 
-                    // Waiting keeps the certificate step finished before base.Install runs.
-                    process.WaitForExit();
+                        // Waiting keeps the certificate step finished before base.Install runs.
+                        process.WaitForExit();
+                    }
                 }
             }
             // Release the context before closing the store that owns it.
@@ -119,9 +123,11 @@ namespace CustomAction
                     System.Environment.SpecialFolder.ProgramFiles);
                 // Reads TEMP from ControlSet001; a missing key or value throws here and is turned
                 // into an InstallException below, which stops the uninstall.
-                string tempDir = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM", true)
-                    .OpenSubKey("ControlSet001", true).OpenSubKey("Control", true).OpenSubKey("Session Manager", true)
-                    .OpenSubKey("Environment", true).GetValue("TEMP").ToString();
+                string tempDir;
+                using (RegistryKey environment = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Session Manager\Environment", true))
+                {
+                    tempDir = environment.GetValue("TEMP").ToString();
+                }
                 // An empty value falls back to a fixed Windows temp folder.
                 if (tempDir == "")
                 {
@@ -136,10 +142,12 @@ namespace CustomAction
                     ProcessStartInfo processStartInfo = null;
                     processStartInfo = new ProcessStartInfo(tempDir + @"\alertdialog.exe");
                     processStartInfo.CreateNoWindow = false;
-                    Process process = new Process();
-                    process.StartInfo = processStartInfo;
-                    // Not waited on, so the uninstall continues while the notice runs.
-                    process.Start();
+                    using (Process process = new Process())
+                    {
+                        process.StartInfo = processStartInfo;
+                        // Not waited on, so the uninstall continues while the notice runs.
+                        process.Start();
+                    }
                 }
             }
             catch (Exception e)
