@@ -13,6 +13,7 @@ namespace EvnoVel
         public bool IsRunning { get; private set; }
 
         private FrmProgressBar progressBar;
+        private ATTimer timer;
         private int maxValue;
         private string displayText = string.Empty;
     
@@ -110,7 +111,11 @@ namespace EvnoVel
             this.Show();
             this.maxValue = max;
 
-            new ATTimer(200, new ATTimer.TimerEventHandler(UpdateProgessBar));
+            if (this.timer != null)
+            {
+                this.timer.Stop();
+            }
+            this.timer = new ATTimer(200, new ATTimer.TimerEventHandler(UpdateProgessBar));
         }
 
         public void Stop()

@@ -216,8 +216,12 @@ namespace EvnoVel
         {
             if (reloadConfiguration == true)
             {
-                // When this is skipped, the previously stored enumerator is reused as it stands.
                 menuList = this.GetMenuConfig();
+            }
+            else if (menuList != null)
+            {
+                // The stored enumerator is reused from its start.
+                menuList.Reset();
             }
 
             return CreatUI(disable);

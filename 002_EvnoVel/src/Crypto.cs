@@ -16,7 +16,7 @@ namespace EvnoVel
 
         public static string GenerateEncryptionKey(SymmetricAlgorithm algorithm)
         {
-            var encryptionManager = SymmetricAlgorithm.Create();
+            var encryptionManager = algorithm ?? SymmetricAlgorithm.Create();
             return Convert.ToBase64String(encryptionManager.Key);
         }
 
@@ -30,7 +30,7 @@ namespace EvnoVel
         {
             try
             {
-                byte[] byteArrayToEncrypt = Encoding.ASCII.GetBytes(text);
+                byte[] byteArrayToEncrypt = Encoding.UTF8.GetBytes(text);
                 return Convert.ToBase64String(ExecuteAlgorithm(byteArrayToEncrypt, algorithm.CreateEncryptor()));
             }
             catch
@@ -55,7 +55,7 @@ namespace EvnoVel
             try
             {
                 byte[] byteArrayToDecrypt = Convert.FromBase64String(encryptedText);
-                return Encoding.ASCII.GetString(ExecuteAlgorithm(byteArrayToDecrypt, algorithm.CreateDecryptor()));
+                return Encoding.UTF8.GetString(ExecuteAlgorithm(byteArrayToDecrypt, algorithm.CreateDecryptor()));
             }
             catch (Exception)
             {

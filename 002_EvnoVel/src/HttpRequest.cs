@@ -153,21 +153,23 @@ namespace EvnoVel
             }
             catch (WebException webException)
             {
-                HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
-                // Only a 404 switches to the older check. Any other error returns false and leaves
-                // the cookie container in place.
-                if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound)
+                using (HttpWebResponse errorResponse = webException.Response as HttpWebResponse)
                 {
-                    // we're hitting an older Norroro instance, no problem - test session status
-                    // another way below...
-                    _useBackwardsCompatibleIsSessionActiveUrl = true;
-                    // The flag is set before this call, so later checks skip the SessionStatus
-                    // request entirely.
-                    return IsSessionActiveBySessionDetails(address);
-                }
-                else
-                {
-                    Console.WriteLine(webException.ToString());
+                    // Only a 404 switches to the older check. Any other error returns false and leaves
+                    // the cookie container in place.
+                    if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound)
+                    {
+                        // we're hitting an older Norroro instance, no problem - test session status
+                        // another way below...
+                        _useBackwardsCompatibleIsSessionActiveUrl = true;
+                        // The flag is set before this call, so later checks skip the SessionStatus
+                        // request entirely.
+                        return IsSessionActiveBySessionDetails(address);
+                    }
+                    else
+                    {
+                        Console.WriteLine(webException.ToString());
+                    }
                 }
 
                 return false;
@@ -284,7 +286,7 @@ namespace EvnoVel
                     loginRequest.ProtocolVersion = HttpVersion.Version10;
 
                     // This part the login data should be encoded for validation in server.
-                    string postData = string.Format("userName={0}&password={1}", WELLERIOManager.UserInfo.GetAttribute("Username"), Uri.EscapeDataString(WELLERIOManager.UserInfo.GetAttribute("Password")));
+                    string postData = string.Format("userName={0}&password={1}", Uri.EscapeDataString(WELLERIOManager.UserInfo.GetAttribute("Username")), Uri.EscapeDataString(WELLERIOManager.UserInfo.GetAttribute("Password")));
                     // ContentLength must equal the encoded byte count written below.
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(postData);
                     loginRequest.ContentLength = data.Length;
@@ -475,7 +477,7 @@ namespace EvnoVel
             styleBuilder.Append(zipped).Append(Environment.NewLine);
             styleBuilder.Append(ending);
             // Path.GetFileName strips the directory, so C:\tmp\a.pdf is sent as a.pdf.
-            styleBuilder.Append("Content-Disposition: form-data; name=\"").Append(Path.GetFileName(fileName)).Append("\"");
+            styleBuilder.Append("Content-Disposition: form-data; name=\"").Append(Path.GetFileName(fileName)).Append("\"; ");
             styleBuilder.Append("filename=\"").Append(Path.GetFileName(fileName)).Append("\"" + Environment.NewLine);
             styleBuilder.Append("Content-Type: application/upload\r\n\r\n");
 

@@ -130,7 +130,7 @@ namespace EvnoVel
             public int cbSize;
             public int dwCreationFlags;
         }
-        [DllImport("user32")]
+        [DllImport("user32", SetLastError = true)]
         private static extern int GetWindowThreadProcessId(int hWnd, ref int lpdwProcessId);
 
         [DllImport("kernel32.dll")]
@@ -153,11 +153,16 @@ namespace EvnoVel
             object obj2Url = url;
 
             // The timer is armed around Navigate2 so a hung call can end in
-            // WELLERIOManager.KillProcess after TimeOutInterval. Stop only runs when Navigate2 returns
-            // normally; if it throws, the timer is not stopped here.
+            // WELLERIOManager.KillProcess after TimeOutInterval; it is stopped however Navigate2 ends.
             ATTimer timer = new ATTimer(WELLERIOManager.TimeOutInterval, WELLERIOManager.KillProcess, this);
-            Browser.Navigate2(ref obj2Url, ref flags, ref flags, ref flags, ref flags);
-            timer.Stop();
+            try
+            {
+                Browser.Navigate2(ref obj2Url, ref flags, ref flags, ref flags, ref flags);
+            }
+            finally
+            {
+                timer.Stop();
+            }
         }
 
         /// <summary>
@@ -199,8 +204,14 @@ namespace EvnoVel
             object postData = new System.Text.UTF8Encoding().GetBytes(UrlEncode(stringBuider));
             object headers = @"content-type:application/x-www-form-urlencoded";
             ATTimer timer = new ATTimer(WELLERIOManager.TimeOutInterval, WELLERIOManager.KillProcess, this);
-            Browser.Navigate2(ref obj2Url, ref flags, ref flags, ref postData, ref headers);
-            timer.Stop();
+            try
+            {
+                Browser.Navigate2(ref obj2Url, ref flags, ref flags, ref postData, ref headers);
+            }
+            finally
+            {
+                timer.Stop();
+            }
         }
 
         /// <summary>
@@ -411,7 +422,7 @@ namespace EvnoVel
                 // Substring(1) drops the leading "&" added by the caller. "\r\n" is replaced
                 // before "\r\n ", so the "%0D%20" replacement can never match. An empty builder
                 // returns string.Empty.
-                str = s.ToString().Substring(1).Replace("\t", "%09").Replace(" ", "%20").Replace("\r\n", "%0D").Replace("’", "%27").Replace(".", "%2e").Replace("…", "%2e%2e%2e").Replace("\r\n ", "%0D%20").Replace("+", "%2b").Replace("-", "%2d").Replace("”", "%22").Replace("“", "%22").Replace("‘", "%27").Replace(">", "%3e");
+                str = s.ToString().Substring(1).Replace("\t", "%09").Replace(" ", "%20").Replace("\r\n", "%0D%0A").Replace("’", "%27").Replace(".", "%2e").Replace("…", "%2e%2e%2e").Replace("\r\n ", "%0D%20").Replace("+", "%2b").Replace("-", "%2d").Replace("”", "%22").Replace("“", "%22").Replace("‘", "%27").Replace(">", "%3e");
             }
             return str;
         }
@@ -444,10 +455,10 @@ namespace EvnoVel
         /// </summary>
         private const int MaxLoopCount = 20000;
         /// <summary>
-        /// Fixed seed 0, so each run of the process produces the same sequence of cache-busting
+        /// Time-seeded, so each run of the process produces its own sequence of cache-busting
         /// numbers.
         /// </summary>
-        private static readonly Random rand = new Random(0);
+        private static readonly Random rand = new Random();
 
         #region public delegate
         // Define the BeforeNavigateHandler delegate.
@@ -555,9 +566,7 @@ namespace EvnoVel
                         int processid = -1;
                         GetWindowThreadProcessId(ie.HWND, ref processid);
 
-                        // GetLastError is read through a separate P/Invoke without SetLastError,
-                        // so its value may not reflect GetWindowThreadProcessId.
-                        if (GetLastError() == 0)
+                        if (Marshal.GetLastWin32Error() == 0)
                         {
                             // Windows are matched by process id, and process must already be set.
                             // If it is null, process.Id throws.
@@ -612,7 +621,7 @@ namespace EvnoVel
                         int processid = -1;
                         GetWindowThreadProcessId(ie.HWND, ref processid);
 
-                        if (GetLastError() == 0)
+                        if (Marshal.GetLastWin32Error() == 0)
                         {
                             if (processid != process.Id)
                             {
@@ -671,11 +680,15 @@ namespace EvnoVel
                 // call win32 API to start IE process in Vista OS.
                 PROCESS_INFORMATION procInfo = new PROCESS_INFORMATION();
                 IELAUNCHURLINFO elInfo = new IELAUNCHURLINFO();
-                // cbSize must hold the marshalled size of the struct for the native call. The
-                // return value of IELaunchURL is not checked, so a failed launch leaves dwProcId
-                // at 0.
+                // cbSize must hold the marshalled size of the struct for the native call. A failed
+                // launch leaves dwProcId at 0.
                 elInfo.cbSize = Marshal.SizeOf(typeof(IELAUNCHURLINFO));
                 IELaunchURL(url, ref procInfo, ref elInfo);
+                if (procInfo.dwProcId == 0)
+                {
+                    logger.ExtendLog("GetIEProcess() function : IELaunchURL did not start IE.");
+                    return processInstance;
+                }
                 processInstance = Process.GetProcessById(procInfo.dwProcId);
             }
             else

@@ -799,7 +799,7 @@ namespace EvnoVel
                 int lenMailing = "mailing/".Length;
                 int lenHome = "home/".Length;
 
-                for (int i = 1; i <= selection.Count; i++)
+                for (int i = 1; i <= selection.Count && i <= Constant.ContactLimiteCount; i++)
                 {
                     Outlook.ContactItem item = selection[i] as Outlook.ContactItem;
                     if (item != null)
@@ -868,7 +868,7 @@ namespace EvnoVel
                 }
 
                 // display a message to user that some items were not added
-                if (nList.Count < selection.Count)
+                if (nList.Count < Math.Min(selection.Count, Constant.ContactLimiteCount))
                 {
                     logger.BasicLog("One or more of the items selected for Send Contacts were not valid Outlook Contacts. These items were ignored by the Send.");
                 }
@@ -984,8 +984,7 @@ namespace EvnoVel
         private static void FilterImportAppointments(List<DomNode> apptList, string start, string end)
         {
             // Walks backwards so RemoveAt does not shift the entries still to be visited. A node
-            // whose dates are missing or shorter than 19 characters throws, is logged and stays in
-            // the list.
+            // whose dates are missing or shorter than 19 characters throws, is logged and removed.
             for (int i = apptList.Count - 1; i >= 0; i--)
             {
                 try
@@ -1003,6 +1002,7 @@ namespace EvnoVel
                 catch (Exception ex)
                 {
                     logger.ExceptionLog(ex);
+                    apptList.RemoveAt(i);
                 }
             }
         }

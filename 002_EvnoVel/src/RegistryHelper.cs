@@ -45,26 +45,32 @@ namespace EvnoVel
     public static string ReadIEVersion()
     {
       // Only the major part of svcVersion is returned, e.g. "11.0.9600.1" gives "11".
-      return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer").GetValue("svcVersion").ToString().Split('.')[0];
+      using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+      {
+        return key.GetValue("svcVersion").ToString().Split('.')[0];
+      }
     }
 
     public void Save(string key, string value)
     {
-      RegistryKey myKey = BaseRegistryKey.CreateSubKey(SubKey);
-      string encrptValue = Crypto.EncryptText(value);
-      // The name is upper-cased here and in Read, so "LogFile" and "LOGFILE" address the same
-      // value.
-      myKey.SetValue(key.ToUpper(), encrptValue);
+      using (RegistryKey myKey = BaseRegistryKey.CreateSubKey(SubKey))
+      {
+        string encrptValue = Crypto.EncryptText(value);
+        // The name is upper-cased here and in Read, so "LogFile" and "LOGFILE" address the same
+        // value.
+        myKey.SetValue(key.ToUpper(), encrptValue);
+      }
     }
 
     public string Read(string key)
     {
-      RegistryKey myKey = BaseRegistryKey.OpenSubKey(SubKey);
-
-      // Returns null when the key has never been created, before any Save.
-      if (myKey == null) return null;
-      string value = (string) myKey.GetValue(key.ToUpper());
-      return value != null ? Crypto.DecryptText(value) : null;
+      using (RegistryKey myKey = BaseRegistryKey.OpenSubKey(SubKey))
+      {
+        // Returns null when the key has never been created, before any Save.
+        if (myKey == null) return null;
+        string value = (string) myKey.GetValue(key.ToUpper());
+        return value != null ? Crypto.DecryptText(value) : null;
+      }
     }
 
     public bool SaveConfigInfo(ConfigInfo configInfo)

@@ -142,10 +142,8 @@ namespace EvnoVel
       for (int i = 1; i <= ThisAddIn.ToolbarItemsTableForReadMail.Count; i++)
       {
         Menu item = (Menu)ThisAddIn.ToolbarItemsTableForReadMail[i];
-        // Name and Caption go into the XML unescaped, so quotes or angle brackets in them break
-        // the menu markup.
-        buttonContent += "<button id= \"" + item.GetAttribute("Name") + "\"  onAction=\"" +
-                         "ActionsOnEmail" + "\" label =\"" + item.GetAttribute("Caption") + " From Email\" />";
+        buttonContent += "<button id= \"" + HttpUtility.HtmlAttributeEncode(item.GetAttribute("Name")) + "\"  onAction=\"" +
+                         "ActionsOnEmail" + "\" label =\"" + HttpUtility.HtmlAttributeEncode(item.GetAttribute("Caption")) + " From Email\" />";
         // Add throws when two read-mail menus share a Name.
         createFromEmailList.Add(item.GetAttribute("Name"), item);
       }

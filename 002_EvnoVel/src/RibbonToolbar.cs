@@ -87,7 +87,7 @@ namespace EvnoVel
 
     private void LoadMenuConfig()
     {
-      _menuList.Clear();
+      _menuList = new List<Menu>();
 
       XmlDomHelper domHelper = new XmlDomHelper(Utils.GetConfigSection("MS_Outlook_Extension"));
       var menuOutlookExtension = domHelper.ReadNode<DomNode>("/MS_Outlook_Extension");

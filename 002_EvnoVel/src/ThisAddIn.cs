@@ -298,7 +298,7 @@ namespace EvnoVel
                             // The node is serialized under a "root" element. Renaming it to the
                             // local root name lets MergeXml fold these attributes into the same
                             // element, not a new one.
-                            String tmpValue = localConfigDomHelper.toXml(localGenConst).Replace("root", "MS_Outlook_Extension");
+                            String tmpValue = localConfigDomHelper.toXml(localGenConst).Replace("<root>", "<MS_Outlook_Extension>").Replace("</root>", "</MS_Outlook_Extension>");
                             if (!string.IsNullOrEmpty(tmpValue) && tmpValue.IndexOf("MS_Outlook_Extension") > 2)
                             {
                                 // When the serialized node begins with an XML declaration, the
@@ -445,7 +445,10 @@ namespace EvnoVel
                 return true;
 
             // Visibility depends on the default item type of the folder open in the active
-            // explorer. A folder switch therefore needs the ribbon to be invalidated.
+            // explorer. A folder switch therefore needs the ribbon to be invalidated. With no
+            // explorer open the menu stays visible.
+            if (Application.ActiveExplorer() == null)
+                return true;
             return IsMenuVisible(Application.ActiveExplorer().CurrentFolder.DefaultItemType, menu);
         }
 

@@ -532,17 +532,18 @@ namespace EvnoVel
         return attachments;
       }
 
-      ZipFile zipFile = new ZipFile(zippedFile);
-
-      string fileName = string.Empty;
-      UTF8Encoding utf8 = new UTF8Encoding();
-
-      foreach (ZipEntry entry in zipFile)
+      using (ZipFile zipFile = new ZipFile(zippedFile))
       {
-        fileName = utf8.GetString(Convert.FromBase64String(entry.Name));
-        // An entry counts as within limits only when its compressed size is below
-        // Constant.MaxSingleFileSize.
-        attachments.Add(new Attachment(fileName, entry.Size, entry.CompressedSize < Constant.MaxSingleFileSize, entry.CompressedSize));
+        string fileName = string.Empty;
+        UTF8Encoding utf8 = new UTF8Encoding();
+
+        foreach (ZipEntry entry in zipFile)
+        {
+          fileName = utf8.GetString(Convert.FromBase64String(entry.Name));
+          // An entry counts as within limits only when its compressed size is below
+          // Constant.MaxSingleFileSize.
+          attachments.Add(new Attachment(fileName, entry.Size, entry.CompressedSize < Constant.MaxSingleFileSize, entry.CompressedSize));
+        }
       }
 
       return attachments;

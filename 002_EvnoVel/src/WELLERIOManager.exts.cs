@@ -34,6 +34,7 @@ namespace EvnoVel
         static ATTimer calRefreshTimer = null;
         static Hashtable _actionTypeTable = new Hashtable();
         private static String _currentVersion = null;
+        private static readonly object ItemProcessLock = new object();
 
         /// <summary>
         /// Returns the table mapping action type name to action type ID.
@@ -403,7 +404,7 @@ namespace EvnoVel
             {
                 url += "?";
             }
-            string response = NorroRoHelper.ImportNorroroItemsForCheckLogin(ConfigInfo.GetAttribute("UseSSL") + address + url + "username=" + userName + "&password=" + Utils.UrlEncode(password) + "&secondFactor=" + secondfactor + "&secondFactorType=" + login.SecondFactorType.ToString() + "&version=" + ConfigInfo.GetAttribute("Version"), address);
+            string response = NorroRoHelper.ImportNorroroItemsForCheckLogin(ConfigInfo.GetAttribute("UseSSL") + address + url + "username=" + Utils.UrlEncode(userName) + "&password=" + Utils.UrlEncode(password) + "&secondFactor=" + secondfactor + "&secondFactorType=" + login.SecondFactorType.ToString() + "&version=" + ConfigInfo.GetAttribute("Version"), address);
             _logger.ExtendLog("CheckloginSecondFactor response: " + response);
             if (!string.IsNullOrWhiteSpace(response))
             {
@@ -428,7 +429,7 @@ namespace EvnoVel
                 case LoginInfo.LoginStatus.ZoneSwitchRequest:
                 case LoginInfo.LoginStatus.SecondFactorAuthentication:
                 default:
-                    _logger.ExtendLog("CheckloginSecondFactor error: " + loginStatus.GetTypeCode());
+                    _logger.ExtendLog("CheckloginSecondFactor error: " + loginStatus);
                     Utils.ShowMessage(MessageResource.OtpTokenIsNotValid, IconType.Icon_Warning);
                     loginStatus = LoginInfo.LoginStatus.SecondFactorAuthentication;
                     break;
@@ -513,7 +514,7 @@ namespace EvnoVel
             {
                 url += "?";
             }
-            string response = NorroRoHelper.ImportNorroroItemsForCheckLogin(ConfigInfo.GetAttribute("UseSSL") + address + url + "username=" + userName + "&password=" + Utils.UrlEncode(password) + "&version=" + ConfigInfo.GetAttribute("Version"), address);
+            string response = NorroRoHelper.ImportNorroroItemsForCheckLogin(ConfigInfo.GetAttribute("UseSSL") + address + url + "username=" + Utils.UrlEncode(userName) + "&password=" + Utils.UrlEncode(password) + "&version=" + ConfigInfo.GetAttribute("Version"), address);
             _logger.ExtendLog("AttemptLogin response: " + response);
             if (string.IsNullOrWhiteSpace(response))
             {
@@ -746,7 +747,7 @@ namespace EvnoVel
                 url += "&";
             else
                 url += "?";
-            return ConfigInfo.GetAttribute("UseSSL") + UserInfo.GetAttribute("Address") + url + "username=" + UserInfo.GetAttribute("Username") + "&password=" +
+            return ConfigInfo.GetAttribute("UseSSL") + UserInfo.GetAttribute("Address") + url + "username=" + Utils.UrlEncode(UserInfo.GetAttribute("Username")) + "&password=" +
                 Utils.UrlEncode(UserInfo.GetAttribute("Password")) + "&version=" + ConfigInfo.GetAttribute("Version");
         }
 
@@ -851,7 +852,13 @@ namespace EvnoVel
                 return;
             }
 
-            if (IsItemProcess)
+            bool busy;
+            lock (ItemProcessLock)
+            {
+                busy = IsItemProcess;
+                IsItemProcess = true;
+            }
+            if (busy)
             {
                 if (!IsSyncContact)
                 {
@@ -864,61 +871,65 @@ namespace EvnoVel
                 }
                 return;
             }
-            IsItemProcess = true;
-
-            //Create the url
-            string allURL = WELLERIOManager.GetAllURL(url);
-
-            //Force type of request
-            if (ThisAddIn.GetDataRequestType.Length > 0)
+            try
             {
-                allURL += "&RequestType=" + ThisAddIn.GetDataRequestType;
-            }
+                //Create the url
+                string allURL = WELLERIOManager.GetAllURL(url);
 
-            if (isReset)
-            {
-                allURL += "&Reset=TRUE";
-            }
+                //Force type of request
+                if (ThisAddIn.GetDataRequestType.Length > 0)
+                {
+                    allURL += "&RequestType=" + ThisAddIn.GetDataRequestType;
+                }
 
-            if (isOwner)
-            {
-                allURL += "&AccountOwnerOnly=TRUE";
-            }
+                if (isReset)
+                {
+                    allURL += "&Reset=TRUE";
+                }
 
-            string response = NorroRoHelper.ImportNorroroItems(allURL);
-            StopProgressRun();
-            _logger.ExtendLog("import contacts:" + response);
+                if (isOwner)
+                {
+                    allURL += "&AccountOwnerOnly=TRUE";
+                }
 
-            if (string.IsNullOrWhiteSpace(response))
-            {
-                if (!isTimeOut)
-                {             //verifies the get items was initiated by user
-                    if (ThisAddIn.ManualGetItem)
-                    {
-                        Utils.ShowMessage(MessageResource.CheckNetWork, IconType.Icon_Warning);
+                string response = NorroRoHelper.ImportNorroroItems(allURL);
+                StopProgressRun();
+                _logger.ExtendLog("import contacts:" + response);
+
+                if (string.IsNullOrWhiteSpace(response))
+                {
+                    if (!isTimeOut)
+                    {             //verifies the get items was initiated by user
+                        if (ThisAddIn.ManualGetItem)
+                        {
+                            Utils.ShowMessage(MessageResource.CheckNetWork, IconType.Icon_Warning);
+                        }
                     }
+                    else
+                    {
+                        isTimeOut = false;
+                    }
+                    _logger.BasicLog("Get nothing from connecting to Norroro.");
+                }
+                else if (response.StartsWith("<?xml", StringComparison.InvariantCultureIgnoreCase)) //checks for the <?xml at the start of the xml
+                {
+                    OutlookHelper.ImportContacts(response);
+                }
+                else if (response.IndexOf("NOREC") > -1)
+                {
+                    _logger.BasicLog("There were no Contact changes detected since the last Get.");
+                    _logger.ExtendLog("Return string from Norroro: " + response);
                 }
                 else
                 {
-                    isTimeOut = false;
+                    _logger.BasicLog("Get Contacts was unable to complete due to an error");
+                    _logger.ExtendLog("Return string from Norroro: " + response);
                 }
-                _logger.BasicLog("Get nothing from connecting to Norroro.");
             }
-            else if (response.StartsWith("<?xml", StringComparison.InvariantCultureIgnoreCase)) //checks for the <?xml at the start of the xml
+            finally
             {
-                OutlookHelper.ImportContacts(response);
+                IsItemProcess = false;
             }
-            else if (response.IndexOf("NOREC") > -1)
-            {
-                _logger.BasicLog("There were no Contact changes detected since the last Get.");
-                _logger.ExtendLog("Return string from Norroro: " + response);
-            }
-            else
-            {
-                _logger.BasicLog("Get Contacts was unable to complete due to an error");
-                _logger.ExtendLog("Return string from Norroro: " + response);
-            }
-            IsItemProcess = false;
         }
 
 
@@ -984,7 +995,13 @@ namespace EvnoVel
                 return;
             }
 
-            if (IsItemProcess)
+            bool busy;
+            lock (ItemProcessLock)
+            {
+                busy = IsItemProcess;
+                IsItemProcess = true;
+            }
+            if (busy)
             {
                 if (!IsSyncCalendarItem)
                 {
@@ -996,57 +1013,61 @@ namespace EvnoVel
                 return;
             }
 
-            IsItemProcess = true;
-
-            //Create the url
-            string allURL = WELLERIOManager.GetAllURL(url);
-            string dateRange = String.Format("{0}&GetAppointments=true&GetServiceCalls=true&GetToDos=true&StartDate={1:yyyy-MM-dd}&EndDate={2:yyyy-MM-dd}", allURL, startDate, endDate);
-
-            //Force type of request
-            if (ThisAddIn.GetDataRequestType.Length > 0)
+            try
             {
-                dateRange += "&RequestType=" + ThisAddIn.GetDataRequestType;
-            }
+                //Create the url
+                string allURL = WELLERIOManager.GetAllURL(url);
+                string dateRange = String.Format("{0}&GetAppointments=true&GetServiceCalls=true&GetToDos=true&StartDate={1:yyyy-MM-dd}&EndDate={2:yyyy-MM-dd}", allURL, startDate, endDate);
 
-            string response = NorroRoHelper.ImportNorroroItems(dateRange);
-            StopProgressRun();
-            _logger.ExtendLog("import calendaritems:" + response);
-
-            if (string.IsNullOrWhiteSpace(response))
-            {
-                if (!isTimeOut)
+                //Force type of request
+                if (ThisAddIn.GetDataRequestType.Length > 0)
                 {
-                    if (ThisAddIn.ManualGetItem)
+                    dateRange += "&RequestType=" + ThisAddIn.GetDataRequestType;
+                }
+
+                string response = NorroRoHelper.ImportNorroroItems(dateRange);
+                StopProgressRun();
+                _logger.ExtendLog("import calendaritems:" + response);
+
+                if (string.IsNullOrWhiteSpace(response))
+                {
+                    if (!isTimeOut)
                     {
-                        Utils.ShowMessage(MessageResource.CheckNetWork, IconType.Icon_Warning);
+                        if (ThisAddIn.ManualGetItem)
+                        {
+                            Utils.ShowMessage(MessageResource.CheckNetWork, IconType.Icon_Warning);
+                        }
                     }
+                    else
+                        isTimeOut = false;
+                    _logger.BasicLog("Get nothing from connecting to Norroro.");
+                }
+                else if (response.StartsWith("<AIFODATA>", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    string lastDate = DateTime.Now.ToString("s");
+                    ConfigInfo.SetAttribute("CalLastImportDate", lastDate);
+                    SaveRegister(false, true);
+                    Utils.SetNextApptImportDate();
+                    OutlookHelper.SaveCalendarItems(startDate, endDate, response);
+                }
+                else if (response.StartsWith("<AIFODATA />", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    _logger.BasicLog("Get Calendar Items was selected, but no appointments were found in Norroro"
+                                + " for the specified time period, " + startDate.ToString("s") + " through " + endDate.ToString("s"));
+                }
+                else if (response.StartsWith("<NEWDATASET />", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    _logger.BasicLog("ERROR at Norroro:  Requested DataProvider not found. Download failed.");
                 }
                 else
-                    isTimeOut = false;
-                _logger.BasicLog("Get nothing from connecting to Norroro.");
+                {
+                    _logger.BasicLog("Download from norroro failed.");
+                }
             }
-            else if (response.StartsWith("<AIFODATA>", StringComparison.InvariantCultureIgnoreCase))
+            finally
             {
-                string lastDate = DateTime.Now.ToString("s");
-                ConfigInfo.SetAttribute("CalLastImportDate", lastDate);
-                SaveRegister(false, true);
-                Utils.SetNextApptImportDate();
-                OutlookHelper.SaveCalendarItems(startDate, endDate, response);
+                IsItemProcess = false;
             }
-            else if (response.StartsWith("<AIFODATA />", StringComparison.InvariantCultureIgnoreCase))
-            {
-                _logger.BasicLog("Get Calendar Items was selected, but no appointments were found in Norroro"
-                            + " for the specified time period, " + startDate.ToString("s") + " through " + endDate.ToString("s"));
-            }
-            else if (response.StartsWith("<NEWDATASET />", StringComparison.InvariantCultureIgnoreCase))
-            {
-                _logger.BasicLog("ERROR at Norroro:  Requested DataProvider not found. Download failed.");
-            }
-            else
-            {
-                _logger.BasicLog("Download from norroro failed.");
-            }
-            IsItemProcess = false;
         }
 
         public static void DisplayConfirmForm()

@@ -119,9 +119,8 @@ namespace EvnoVel
 
         public bool LoadXml(string xml)
         {
-            // Returns false on a parse error. Only errors whose message mentions an invalid
-            // character get one retry with those characters stripped, and only a failed retry is
-            // logged.
+            // Returns false on a parse error, which is logged. Only errors whose message mentions an
+            // invalid character get one retry with those characters stripped.
             try
             {
                 // A null or empty string leaves the current document untouched and still returns
@@ -146,7 +145,10 @@ namespace EvnoVel
                     }
                 }
                 else
+                {
+                    logger.ErrorLog(ex);
                     return false;
+                }
 
             }
             return true;
@@ -240,12 +242,12 @@ namespace EvnoVel
                 // child nodes
                 foreach (XmlNode node in parentNode.ChildNodes)
                 {
-                    // Elements with at most one child are flattened into values; an empty element
-                    // gives "". Elements with more children become child nodes of the same type.
+                    // Elements with no child or one non-element child are flattened into values; an
+                    // empty element gives "". Other elements become child nodes of the same type.
                     if (node.NodeType == XmlNodeType.Element)
                     {
                         // read child node
-                        if (node.ChildNodes.Count <= 1)
+                        if (node.ChildNodes.Count == 0 || (node.ChildNodes.Count == 1 && node.FirstChild.NodeType != XmlNodeType.Element))
                         {
                             string name = node.Name;
                             string value = (node.ChildNodes.Count != 1) ? string.Empty : node.ChildNodes[0].Value;

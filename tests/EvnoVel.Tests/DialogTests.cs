@@ -278,9 +278,13 @@ namespace EvnoVel.Tests
                 string store = Path.Combine(fixture.Folder, "store-" + version + ".xml");
                 File.Copy(fixture.StoreFile, store, true);
                 outlook.Answer(startAnswer);
+                int log = fixture.ServerLog.Count;
                 outlook.Start(store, version);
                 try
                 {
+                    // As in the fixture: the start-up's background run is let finish first.
+                    AddInFixture.WaitFor(() => fixture.ServerLog.Skip(log).Any(l => l.StartsWith("Config ")), "the start-up's config check");
+                    Thread.Sleep(500);
                     body(outlook);
                 }
                 finally
@@ -475,17 +479,17 @@ namespace EvnoVel.Tests
         [Fact]
         public void RibbonToolbarRegistersLevelTwoAndThreeMenusWithTheirLinksAndReadMailNumbers()
         {
-            List<Menu> menus = Menus(M("Top", "1", string.Empty, M("Child", "2", "<ConnectUrl>Home</ConnectUrl><DisplayChangedOnContextSwitch>1</DisplayChangedOnContextSwitch>" + string.Format(ReadMail, 2)), M("Pop", "2", string.Empty, M("Leaf", "3", "<ConnectUrl>/own.asp</ConnectUrl>" + string.Format(ReadMail, 1)), M("Other", "3", string.Empty))) + M("NoLevel", null, string.Empty, M("Under", "2", string.Empty)));
+            List<Menu> menus = Menus(M("Top", "1", string.Empty, M("Child", "2", "<ConnectUrl>Home</ConnectUrl><DisplayChangedOnContextSwitch>1</DisplayChangedOnContextSwitch>" + string.Format(ReadMail, 2)), M("Pop", "2", string.Empty, M("Leaf &amp; Co", "3", "<ConnectUrl>/own.asp</ConnectUrl>" + string.Format(ReadMail, 1)), M("Other", "3", string.Empty))) + M("NoLevel", null, string.Empty, M("Under", "2", string.Empty)));
             RibbonToolbar toolbar = new RibbonToolbar();
             try
             {
                 fixture.OnUi(() => toolbar.LoadMenu(menus));
-                Assert.Equal(new[] { false, true, true, true, true, false, false }, new[] { "Top", "Child", "Pop", "Leaf", "Other", "NoLevel", "Under" }.Select(n => toolbar.MenuItem(n) != null));
+                Assert.Equal(new[] { false, true, true, true, true, false, false }, new[] { "Top", "Child", "Pop", "Leaf & Co", "Other", "NoLevel", "Under" }.Select(n => toolbar.MenuItem(n) != null));
                 Assert.Equal(Constant.HomePage, toolbar.MenuItem("Child").GetAttribute("ConnectUrl"));
-                Assert.Equal("/own.asp", toolbar.MenuItem("Leaf").GetAttribute("ConnectUrl"));
+                Assert.Equal("/own.asp", toolbar.MenuItem("Leaf & Co").GetAttribute("ConnectUrl"));
                 Assert.True(toolbar.CanMenuItemChangeOnContextSwitch("Child"));
-                Assert.False(toolbar.CanMenuItemChangeOnContextSwitch("Leaf"));
-                Assert.Equal(new[] { "Leaf From Email", "Child From Email" }, ReadMailMenu());
+                Assert.False(toolbar.CanMenuItemChangeOnContextSwitch("Leaf & Co"));
+                Assert.Equal(new[] { "Leaf & Co From Email", "Child From Email" }, ReadMailMenu());
             }
             finally
             {
@@ -498,9 +502,10 @@ namespace EvnoVel.Tests
         {
             List<Menu> menus = Menus(M("Top", "1", string.Empty, M("A", "2", string.Format(Hot, 1)), M("Pop", "2", string.Empty, M("B", "3", string.Format(Hot, 2) + string.Format(ReadMail, 2)), M("C", "3", string.Format(Hot, 4) + string.Format(ReadMail, 1) + "<ConnectUrl>Home</ConnectUrl>"), M("D", "3", string.Format(Hot, 9)))));
             CommandBars bars = fixture.Application.ActiveExplorer().CommandBars;
+            CommandToolbar toolbar = new CommandToolbar();
             try
             {
-                fixture.OnUi(() => new CommandToolbar().LoadMenu(menus));
+                fixture.OnUi(() => toolbar.LoadMenu(menus));
                 Func<CommandBarControls, string> tree = null;
                 tree = controls => string.Join(" ", controls.Cast<CommandBarControl>().Select(c => c.Caption + (c is CommandBarPopup ? "(" + tree(((CommandBarPopup)c).Controls) + ")" : string.Empty)));
                 Assert.Equal("Top(A Pop(B C D))", tree(bars.ActiveMenuBar.Controls));
@@ -508,6 +513,9 @@ namespace EvnoVel.Tests
                 Assert.Equal("Top(A Pop(B C D)) A B C", tree(bars["Norroro"].Controls));
                 Assert.Equal(new[] { "C From Email", "B From Email" }, ReadMailMenu());
                 Assert.Equal(Constant.HomePage, ((Menu)ThisAddIn.ToolbarItemsTableForReadMail[1]).GetAttribute("ConnectUrl"));
+                // Built again without reading the configuration: from the same menus.
+                fixture.OnUi(() => toolbar.LoadMenu(false, false));
+                Assert.Equal("Top(A Pop(B C D)) A B C", tree(bars["Norroro"].Controls));
             }
             finally
             {
@@ -531,15 +539,20 @@ namespace EvnoVel.Tests
         [Fact]
         public void ReadNodeFlattensLeavesIntoAttributesAndNestsTheRest()
         {
-            XmlDomHelper xml = new XmlDomHelper("<R a=\"1\"><x>v</x><e /><C><p>1</p><q>2</q></C></R>");
+            XmlDomHelper xml = new XmlDomHelper("<R a=\"1\"><x>v</x><e /><C><p>1</p><q>2</q></C><W><D><p>3</p><q>4</q></D></W></R>");
             DomNode node = xml.ReadNode<DomNode>("/R");
             Assert.Equal(new[] { "R", "1", "v", string.Empty }, new[] { "nodename", "a", "x", "e" }.Select(node.GetAttribute));
             Assert.Equal(3, node.GetAttributes().Count);
             System.Collections.IEnumerator children = node.GetChildren();
             Assert.True(children.MoveNext());
             DomNode child = (DomNode)children.Current;
-            Assert.False(children.MoveNext());
             Assert.Equal(new[] { "C", "1", "2" }, new[] { "nodename", "p", "q" }.Select(child.GetAttribute));
+            // An element whose one child is an element is nested too.
+            Assert.True(children.MoveNext());
+            System.Collections.IEnumerator nested = ((DomNode)children.Current).GetChildren();
+            Assert.False(children.MoveNext());
+            Assert.True(nested.MoveNext());
+            Assert.Equal(new[] { "D", "3", "4" }, new[] { "nodename", "p", "q" }.Select(((DomNode)nested.Current).GetAttribute));
             Assert.Empty(xml.ReadNode<DomNode>("/Nothing").GetAttributes());
             Assert.Empty(xml.ReadNodes<DomNode>("//@a"));
         }
@@ -549,12 +562,23 @@ namespace EvnoVel.Tests
         {
             RegistryHelper registry = new RegistryHelper();
             UserInfo user = WELLERIOManager.UserInfo;
-            Assert.True(registry.SaveUserInfo(user));
-            string raw = (string)Registry.CurrentUser.OpenSubKey(@"Software\Norroro\MSOutlookExtension").GetValue("USERINFO");
-            Assert.DoesNotContain(user.GetAttribute("Password"), raw);
-            Assert.Contains("<Password>" + user.GetAttribute("Password") + "</Password>", Crypto.DecryptText(raw));
-            UserInfo read = registry.ReadUserInfo();
-            Assert.Equal(user.GetAttributes().Cast<string>().OrderBy(k => k).Select(k => k + "=" + user.GetAttribute(k)), read.GetAttributes().Cast<string>().OrderBy(k => k).Select(k => k + "=" + read.GetAttribute(k)));
+            string password = user.GetAttribute("Password");
+            // A password with letters outside ASCII comes back as it was.
+            user.SetAttribute("Password", password + "\u00e9\u00df");
+            try
+            {
+                Assert.True(registry.SaveUserInfo(user));
+                string raw = (string)Registry.CurrentUser.OpenSubKey(@"Software\Norroro\MSOutlookExtension").GetValue("USERINFO");
+                Assert.DoesNotContain(user.GetAttribute("Password"), raw);
+                Assert.Contains("<Password>" + user.GetAttribute("Password") + "</Password>", Crypto.DecryptText(raw));
+                UserInfo read = registry.ReadUserInfo();
+                Assert.Equal(user.GetAttributes().Cast<string>().OrderBy(k => k).Select(k => k + "=" + user.GetAttribute(k)), read.GetAttributes().Cast<string>().OrderBy(k => k).Select(k => k + "=" + read.GetAttribute(k)));
+            }
+            finally
+            {
+                user.SetAttribute("Password", password);
+                registry.SaveUserInfo(user);
+            }
         }
     }
 

@@ -433,7 +433,7 @@ namespace EvnoVel.Tests
         [Theory]
         [InlineData("a&b%", "k=a%26b%25")]
         [InlineData("Mill Road 1.5 - 2+3", "k=Mill%20Road%201%2e5%20%2d%202%2b3")]
-        [InlineData("line\r\nnext\tend", "k=line%0Dnext%09end")]
+        [InlineData("line\r\nnext\tend", "k=line%0D%0Anext%09end")]
         [InlineData("\u201cquoted\u201d \u2018it\u2019s\u2019 a>b\u2026", "k=%22quoted%22%20%27it%27s%27%20a%3eb%2e%2e%2e")]
         [InlineData("Norroro \u00ae", "k=Norroro%ae")]
         public void BrowserPostsTheFieldsEncoded(string value, string body)
@@ -461,7 +461,7 @@ namespace EvnoVel.Tests
             File.WriteAllText(file, "PK zip");
             Func<string, string, string> part = (name, value) => b + n + "Content-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + value + n;
             Assert.Equal(part("parentObjectId", "101") + part("destinationType", "Ticket") + part("publishStatus", "2") + part("zipped", "True")
-                + b + n + "Content-Disposition: form-data; name=\"notes.zip\"filename=\"notes.zip\"" + n + "Content-Type: application/upload\r\n\r\nPK zip" + n + b + "--" + n,
+                + b + n + "Content-Disposition: form-data; name=\"notes.zip\"; filename=\"notes.zip\"" + n + "Content-Type: application/upload\r\n\r\nPK zip" + n + b + "--" + n,
                 Encoding.UTF8.GetString(new HttpRequest().GetPostedData(file, true, "101", "Ticket", "2")));
         }
 

@@ -110,7 +110,26 @@ namespace EvnoVel.Tests
                 Select(folder);
                 fixture.OnUi(() => fixture.Host.Press(AddInHost.Explorer, "SendContactButton"));
                 AddInFixture.WaitFor(() => fixture.Dialogs.Any(d => d.Contains("select the contacts")), "SelectContact");
-                Select(Folder(Outlook.OlDefaultFolders.olFolderInbox));
+
+                // Over the contact limit, Yes sends the first ones up to it.
+                Outlook.ContactItem first = Contact("Lim", "One", "Lim Co", "lim.one@sync.example", null), second = Contact("Lim", "Two", "Lim Co", "lim.two@sync.example", null);
+                int limit = Constant.ContactLimiteCount;
+                ContactLimit(1);
+                try
+                {
+                    Select(folder, first, second);
+                    fixture.Answer(form => AddInFixture.Click(form, "Yes"));
+                    fixture.OnUi(() => fixture.Host.Press(AddInHost.Explorer, "SendContactButton"));
+                    AddInFixture.WaitFor(() => Prop(Item<Outlook.ContactItem>(first.EntryID).UserProperties, "ATConContactID") != null, "the returned ID");
+                    Assert.DoesNotContain(Received().Elements("sentcontact"), c => (string)c.Element("emailaddress") == "lim.two@sync.example");
+                }
+                finally
+                {
+                    ContactLimit(limit);
+                    Select(Folder(Outlook.OlDefaultFolders.olFolderInbox));
+                    Item<Outlook.ContactItem>(first.EntryID).Delete();
+                    second.Delete();
+                }
             }
         }
 
@@ -409,6 +428,16 @@ namespace EvnoVel.Tests
             }
         }
 
+        [Fact]
+        public void AnImportThatFailsLeavesTheNextOneFree()
+        {
+            using (Settings("CalRefresh", "1", "CalUpdateInterval", "x", "CalLastImportDate", WELLERIOManager.ConfigInfo.GetAttribute("CalLastImportDate")))
+            {
+                Assert.Throws<FormatException>(() => WELLERIOManager.ImportCalendarItems(WELLERIOManager.CalendarItemUrl, DateTime.Today, DateTime.Today.AddDays(2)));
+                Assert.False(WELLERIOManager.IsItemProcess);
+            }
+        }
+
         /// <summary>
         /// Sets ConfigInfo values (name, value, ...) until disposed, then puts the old ones back
         /// and saves them.
@@ -473,6 +502,13 @@ namespace EvnoVel.Tests
         {
             DomNode node = new DomNode();
             node.SetAttribute("detectInterval", interval);
+            Constant.ResetConstant(node);
+        }
+
+        private static void ContactLimit(int count)
+        {
+            DomNode node = new DomNode();
+            node.SetAttribute("contactLimiteCount", count.ToString());
             Constant.ResetConstant(node);
         }
 
