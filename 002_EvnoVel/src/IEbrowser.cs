@@ -133,9 +133,6 @@ namespace EvnoVel
         [DllImport("user32", SetLastError = true)]
         private static extern int GetWindowThreadProcessId(int hWnd, ref int lpdwProcessId);
 
-        [DllImport("kernel32.dll")]
-        internal static extern int GetLastError();
-
         Process process;
 
         /// <summary>
