@@ -71,6 +71,15 @@ public class SetupTests : IDisposable
         Assert.True(Run("xdotool", "search --sync --onlyvisible --name ^" + button + "$ mousemove 0 0 sleep 0.3 mousemove --window %1 5 5 sleep 0.2 click 1").WaitForExit(30000), button + " not shown");
     }
 
+    // Clicks the OK of a notice, again while its box stays, so that no box is left to the next test.
+    void Dismiss()
+    {
+        Click("OK");
+        for (int i = 0; i < 10 && Shown("OK"); i++)
+            Run("xdotool", "search --onlyvisible --name ^OK$ mousemove --window %1 5 5 sleep 0.2 click 1 sleep 0.5").WaitForExit(10000);
+        Assert.False(Shown("OK"));
+    }
+
     static string[] Store(string config)
     {
         string dir = Path.Combine(config, ".mono/certs/AddressBook");
@@ -85,7 +94,7 @@ public class SetupTests : IDisposable
         Assert.False(notice.WaitForExit(3000));
         Assert.False(Shown("OK"));
         window.Kill();
-        Click("OK");
+        Dismiss();
         Assert.True(notice.WaitForExit(10000));
     }
 
@@ -139,7 +148,7 @@ public class SetupTests : IDisposable
         Assert.True(File.Exists(copy));
         Thread.Sleep(3000); // the started copy finds the dialog and waits for it
         window.Kill();
-        Click("OK");
+        Dismiss();
     }
 
     [Fact]
