@@ -18,7 +18,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace EvnoVel.Tests
 {
     /// <summary>
-    /// Jobs 5, 6, 14 and 19 and the Outlook 2007 command bars of job 4 (issue 9), then the rules
+    /// Options, About, the second factor, menu visibility and the Outlook 2007 command bars, then the rules
     /// they rest on. A start of its own (the second factor at start-up, Outlook 2007) runs in an
     /// AppDomain of its own, with the settings the fixture's start saved in the registry.
     /// </summary>

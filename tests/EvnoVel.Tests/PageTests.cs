@@ -17,7 +17,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace EvnoVel.Tests
 {
     /// <summary>
-    /// Jobs 11, 12, 13 and 15 (issue 8): menu pages, create from email, Send to Norroro and single
+    /// Menu pages, create from email, Send to Norroro and single
     /// sign-on through the add-in as the host joins it, pages in the Internet Explorer stand-in; then
     /// the rules they rest on. Each test begins behind the licence check.
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace EvnoVel.Tests
 {
     /// <summary>
-    /// Job 4: start-up through ThisAddIn as the Outlook host joins it (the start itself is the
+    /// Start-up through ThisAddIn as the Outlook host joins it (the start itself is the
     /// fixture's: a first run, where Options is filled with a locked account, then a good one).
     /// </summary>
     [Collection("AddIn")]

@@ -11,7 +11,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace EvnoVel.Tests
 {
     /// <summary>
-    /// Jobs 7-10 and 16-18 (issue 7): getting and sending contacts and calendar items, the config
+    /// Getting and sending contacts and calendar items, the config
     /// refresh, the calendar auto-import timer and Quit, then the rules they rest on. Each begins
     /// behind the licence check. The calendar items made here lie out of the import range (in 2031
     /// or 20 days ahead) and are removed again, as are the contacts but the one sent.

@@ -6,7 +6,7 @@ using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
-// Jobs 1-3: alertdialog.exe and CustomAction.dll run as processes (the installer host for the
+// alertdialog.exe and CustomAction.dll run as processes (the installer host for the
 // latter) under Xvfb, with the stubs/windows stand-ins set up by tests/run.sh; message boxes are
 // answered with xdotool.
 public class SetupTests : IDisposable
