@@ -438,24 +438,24 @@ namespace EvnoVel
             {
                 // Only an explicit "0" hides the item. An empty or missing ConRefresh leaves it
                 // visible.
-                if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("0"))
+                if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsDisable))
                 {
-                    node.SetAttribute("Visible", "0");
+                    node.SetAttribute("Visible", Constant.IsInvisible);
                 }
                 else
                 {
-                    node.SetAttribute("Visible", "1");
+                    node.SetAttribute("Visible", Constant.IsVisible);
                 }
             }
             if (!string.IsNullOrEmpty(node.GetAttribute("VisibleForCalendar")) && node.GetAttribute("VisibleForCalendar").Equals(IsDisplay))
             {
-                if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("0"))
+                if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsDisable))
                 {
-                    node.SetAttribute("Visible", "0");
+                    node.SetAttribute("Visible", Constant.IsInvisible);
                 }
                 else
                 {
-                    node.SetAttribute("Visible", "1");
+                    node.SetAttribute("Visible", Constant.IsVisible);
                 }
             }
             if (!string.IsNullOrEmpty(node.GetAttribute("VisibleForServiceCall")) && node.GetAttribute("VisibleForServiceCall").Equals(IsDisplay))
@@ -465,11 +465,11 @@ namespace EvnoVel
                 if (!string.IsNullOrEmpty(WELLERIOManager.UserInfo.GetAttribute("blnSDModuleEnabled")) && WELLERIOManager.UserInfo.GetAttribute("blnSDModuleEnabled").Equals("Y")
                     && !string.IsNullOrEmpty(WELLERIOManager.UserInfo.GetAttribute("blnTechSchedEnabled")) && WELLERIOManager.UserInfo.GetAttribute("blnTechSchedEnabled").Equals("Y"))
                 {
-                    node.SetAttribute("Visible", "1");
+                    node.SetAttribute("Visible", Constant.IsVisible);
                 }
                 else
                 {
-                    node.SetAttribute("Visible", "0");
+                    node.SetAttribute("Visible", Constant.IsInvisible);
                 }
             }
 

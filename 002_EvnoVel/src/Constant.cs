@@ -715,7 +715,7 @@ namespace EvnoVel
             MaxBatchFileSize = 0;
             MinQueryTimeOut = 10;
             MaxQueryTimeOut = 65;
-            DetectInterval = 60 * SecondToMillisecond;
+            DetectInterval = MinuteToSecond * SecondToMillisecond;
             DefaultTimeOutInterval = "30";
             RequestManual = "MOE_Manual";
             RequestSystem = "MOE_System";

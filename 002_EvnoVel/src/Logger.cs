@@ -128,7 +128,7 @@ namespace EvnoVel
             if (WELLERIOManager.ConfigInfo != null)
             {
                 string strLogLevel = WELLERIOManager.ConfigInfo.GetAttribute("LogLevel");
-                if (!string.IsNullOrEmpty(strLogLevel) && "1".Equals(strLogLevel))
+                if (!string.IsNullOrEmpty(strLogLevel) && Constant.LogLevelExtend.Equals(strLogLevel))
                 {
                     logger.Info(info);
                 }

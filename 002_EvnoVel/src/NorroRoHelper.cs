@@ -554,7 +554,7 @@ namespace EvnoVel
 						browser.Quit();
 						// Set to null after Quit, so this helper cannot reuse the closed window.
 						browser = null;
-						if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ShowSendToNorroroConfirmation")) && WELLERIOManager.ConfigInfo.GetAttribute("ShowSendToNorroroConfirmation") == "1")
+						if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ShowSendToNorroroConfirmation")) && WELLERIOManager.ConfigInfo.GetAttribute("ShowSendToNorroroConfirmation") == Constant.IsEnable)
 						{
 							WELLERIOManager.DisplayConfirmForm();
 						}
@@ -600,7 +600,7 @@ namespace EvnoVel
 				if (url.IndexOf(WELLERIOManager.AddTodoUrl) > 0)
 				{
 					if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) &&
-						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"))
+						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable))
 					{
 						browser.Quit();
 						WELLERIOManager.IsSyncCalendarItem = true;
@@ -618,7 +618,7 @@ namespace EvnoVel
 				else if (url.IndexOf(WELLERIOManager.AddSerUrl) > 0)
 				{
 					if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) &&
-						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"))
+						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable))
 					{
 						browser.Quit();
 						WELLERIOManager.IsSyncCalendarItem = true;
@@ -634,7 +634,7 @@ namespace EvnoVel
 				else if (url.IndexOf(WELLERIOManager.AddAppUrl) > 0)
 				{
 					if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) &&
-						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"))
+						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable))
 					{
 						browser.Quit();
 						WELLERIOManager.IsSyncCalendarItem = true;
@@ -650,7 +650,7 @@ namespace EvnoVel
 				{
 					//This might be also a rebuild of calendar from Norroro notes
 					if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) &&
-						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"))
+						WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable))
 					{
 						browser.Quit();
 						WELLERIOManager.IsSyncCalendarItem = true;
@@ -665,12 +665,12 @@ namespace EvnoVel
 				else if (url.IndexOf(WELLERIOManager.AddContactUrl) > 0)
 				{
 					if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) &&
-						WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("1"))
+						WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsEnable))
 					{
 						browser.Quit();
 						WELLERIOManager.IsSyncContact = true;
 						// Only the exact value "1" turns on account-owner filtering.
-						bool accountOwn = WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == "1";
+						bool accountOwn = WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == Constant.IsEnable;
                         ThisAddIn.GetDataRequestType = Constant.RequestSystem;
                         WELLERIOManager.ImportContacts(WELLERIOManager.ContactUrl, false, accountOwn);
 					}
@@ -756,7 +756,7 @@ namespace EvnoVel
 				{
 					// The size limit is shown in MB. For example, 10485760 bytes / 1048576 = 10,
 					// and integer division rounds down.
-					Utils.ShowMessage(string.Format(MessageResource.ExceedMaxBatchFileSize, (Constant.MaxBatchFileSize / (1024 * 1024))), IconType.Icon_Info);
+					Utils.ShowMessage(string.Format(MessageResource.ExceedMaxBatchFileSize, (Constant.MaxBatchFileSize / Constant.Size1M)), IconType.Icon_Info);
 					outlookMail.DeleteFolderAndFiles(outlookMail.UploadDirectory);
 					return result;
 				}
@@ -774,7 +774,7 @@ namespace EvnoVel
 					// ones. If none are, the process stops.
 					if (outlookMail.ValidAttachments.Count > 0)
 					{
-						if (Utils.ShowQuestion(string.Format(MessageResource.ExceedSingleFileSize, (Constant.MaxSingleFileSize / (1024 * 1024))), ButtonType.Button_Ok_Cancel) == DialogResult.Cancel)
+						if (Utils.ShowQuestion(string.Format(MessageResource.ExceedSingleFileSize, (Constant.MaxSingleFileSize / Constant.Size1M)), ButtonType.Button_Ok_Cancel) == DialogResult.Cancel)
 						{
 							outlookMail.DeleteFolderAndFiles(outlookMail.UploadDirectory);
 							return result;
@@ -782,7 +782,7 @@ namespace EvnoVel
 					}
 					else
 					{
-						Utils.ShowMessage(string.Format(MessageResource.ExceedSingleFileSizeError, (Constant.MaxSingleFileSize / (1024 * 1024))), IconType.Icon_Error);
+						Utils.ShowMessage(string.Format(MessageResource.ExceedSingleFileSizeError, (Constant.MaxSingleFileSize / Constant.Size1M)), IconType.Icon_Error);
 						outlookMail.DeleteFolderAndFiles(outlookMail.UploadDirectory);
 						return result;
 					}
@@ -1073,7 +1073,7 @@ namespace EvnoVel
 							{
 								itemName = "ticket note";
 							}
-							alertMessage = string.Format(MessageResource.ExceedCombinedFileSize, (Constant.BatchFileSize / (1024 * 1024)), localTerm, localTerm, itemName);
+							alertMessage = string.Format(MessageResource.ExceedCombinedFileSize, (Constant.BatchFileSize / Constant.Size1M), localTerm, localTerm, itemName);
 							break;
 						case "GetUploadedAttachmentFailed":
 							itemName = localTerm;

@@ -186,42 +186,42 @@ namespace EvnoVel
     {
       foreach (Menu item in _menuList)
       {
-        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForContact")) && item.GetAttribute("VisibleForContact").Equals("1"))
+        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForContact")) && item.GetAttribute("VisibleForContact").Equals(Constant.IsVisible))
         {
           // Contact menus are hidden only when ConRefresh is exactly "0"; a missing value leaves
           // them visible.
-          if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("0"))
+          if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsDisable))
           {
-            item.SetAttribute("Visible", "0");
+            item.SetAttribute("Visible", Constant.IsInvisible);
           }
           else
           {
-            item.SetAttribute("Visible", "1");
+            item.SetAttribute("Visible", Constant.IsVisible);
           }
         }
 
-        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForCalendar")) && item.GetAttribute("VisibleForCalendar").Equals("1"))
+        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForCalendar")) && item.GetAttribute("VisibleForCalendar").Equals(Constant.IsVisible))
         {
-          if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("0"))
+          if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsDisable))
           {
-            item.SetAttribute("Visible", "0");
+            item.SetAttribute("Visible", Constant.IsInvisible);
           }
           else
           {
-            item.SetAttribute("Visible", "1");
+            item.SetAttribute("Visible", Constant.IsVisible);
           }
         }
 
-        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForServiceCall")) && item.GetAttribute("VisibleForServiceCall").Equals("1"))
+        if (!string.IsNullOrEmpty(item.GetAttribute("VisibleForServiceCall")) && item.GetAttribute("VisibleForServiceCall").Equals(Constant.IsVisible))
         {
           // Service call menus need both flags to be "Y"; any other or missing value hides them.
           if (!string.IsNullOrEmpty(WELLERIOManager.UserInfo.GetAttribute("blnSDModuleEnabled")) && WELLERIOManager.UserInfo.GetAttribute("blnSDModuleEnabled").Equals("Y") && !string.IsNullOrEmpty(WELLERIOManager.UserInfo.GetAttribute("blnTechSchedEnabled")) && WELLERIOManager.UserInfo.GetAttribute("blnTechSchedEnabled").Equals("Y"))
           {
-            item.SetAttribute("Visible", "1");
+            item.SetAttribute("Visible", Constant.IsVisible);
           }
           else
           {
-            item.SetAttribute("Visible", "0");
+            item.SetAttribute("Visible", Constant.IsInvisible);
           }
         }
       }

@@ -95,11 +95,11 @@ namespace EvnoVel
                 {
                     // The outer flag switches contact sync on, and the inner one asks for a load
                     // at startup. Both must be exactly "1". A missing attribute counts as off.
-                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("1"))
+                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsEnable))
                     {
-                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshLoad")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshLoad").Equals("1"))
+                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshLoad")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshLoad").Equals(Constant.IsEnable))
                         {
-                            bool accountOwn = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == "1");
+                            bool accountOwn = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == Constant.IsEnable);
               
                             // The request type is a shared static. It is set right before each
                             // automatic import so that the import is tagged as a system request,
@@ -109,9 +109,9 @@ namespace EvnoVel
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"))
+                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable))
                     {
-                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshLoad")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshLoad").Equals("1"))
+                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshLoad")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshLoad").Equals(Constant.IsEnable))
                         {
                             // One "now" is used for both bounds, so the start and end dates are
                             // taken from the same instant.
@@ -126,7 +126,7 @@ namespace EvnoVel
 
                         // The auto-import timer is only armed when calendar sync is on, even if
                         // the interval flag is set.
-                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefInterval")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefInterval").Equals("1"))
+                        if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefInterval")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefInterval").Equals(Constant.IsEnable))
                         {
                             // The next import date is set before the timer is enabled, so the
                             // first tick already has a date to compare against.
@@ -348,24 +348,24 @@ namespace EvnoVel
                 {
                     // The visibility attribute must be exactly "1". A missing attribute hides the
                     // menu in that kind of folder.
-                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForMailExplorer")) || !menu.GetAttribute("VisibleForMailExplorer").Equals("1"))
+                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForMailExplorer")) || !menu.GetAttribute("VisibleForMailExplorer").Equals(Constant.IsVisible))
                         visible = false;
                 }
                 else if (itemType.CompareTo(OlItemType.olContactItem) == 0)
                 {
-                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForContactExplorer")) || !menu.GetAttribute("VisibleForContactExplorer").Equals("1"))
+                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForContactExplorer")) || !menu.GetAttribute("VisibleForContactExplorer").Equals(Constant.IsVisible))
                         visible = false;
                 }
                 else if (itemType.CompareTo(OlItemType.olAppointmentItem) == 0)
                 {
-                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForCalendarExplorer")) || !menu.GetAttribute("VisibleForCalendarExplorer").Equals("1"))
+                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForCalendarExplorer")) || !menu.GetAttribute("VisibleForCalendarExplorer").Equals(Constant.IsVisible))
                         visible = false;
                 }
                 else
                 {
                     // Every item type other than mail, post, contact and appointment falls under
                     // the "other explorers" attribute.
-                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForOtherExplorers")) || !menu.GetAttribute("VisibleForOtherExplorers").Equals("1"))
+                    if (string.IsNullOrEmpty(menu.GetAttribute("VisibleForOtherExplorers")) || !menu.GetAttribute("VisibleForOtherExplorers").Equals(Constant.IsVisible))
                         visible = false;
                 }
             }
@@ -379,7 +379,7 @@ namespace EvnoVel
             {
                 // scope : false -> account wide import
                 //         true  -> owned import only
-                bool contactsOwner = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == "1");
+                bool contactsOwner = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == Constant.IsEnable);
               
                 WELLERIOManager.ImportContacts(this._urlImportContact, false, contactsOwner);
 
@@ -430,12 +430,12 @@ namespace EvnoVel
             // flag hides them.
             if (name == "GetCalendar" || name == "SendCalendar")
             {
-                return (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1"));
+                return (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable));
             }
 
             if (name == "GetContact" || name == "SendContact")
             {
-                return (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("1"));
+                return (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsEnable));
             }
 
 
@@ -611,19 +611,19 @@ namespace EvnoVel
                 // calling thread before the session ends.
                 if (WELLERIOEnable)
                 {
-                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals("1") &&
-                        !string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshExit")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshExit").Equals("1"))
+                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsEnable) &&
+                        !string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshExit")) && WELLERIOManager.ConfigInfo.GetAttribute("ConRefreshExit").Equals(Constant.IsEnable))
                     {
                         // scope : false -> account wide import
                         //         true  -> owned import only
-                        bool accountOwn = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == "1");
+                        bool accountOwn = (WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == Constant.IsEnable);
                            
                         ThisAddIn.GetDataRequestType = Constant.RequestSystem;
                         WELLERIOManager.ImportContacts(WELLERIOManager.ContactUrl, false, accountOwn);
                     }
 
-                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals("1") &&
-                        !string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshExit")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshExit").Equals("1"))
+                    if (!string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsEnable) &&
+                        !string.IsNullOrEmpty(WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshExit")) && WELLERIOManager.ConfigInfo.GetAttribute("CalRefreshExit").Equals(Constant.IsEnable))
                     {
                         DateTime now = DateTime.Now;
                         DateTime startDate = Utils.GetCalendarImportStartDate(now);

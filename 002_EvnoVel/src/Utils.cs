@@ -337,25 +337,25 @@ namespace EvnoVel
         case "0":
           {
             WELLERIOManager.DateNextApptImportDate = dtlastImportDate.AddMinutes(double.Parse(importInterval));
-            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 60 * 1000;
+            WELLERIOManager.TimerInterval = double.Parse(importInterval) * Constant.MinuteToSecond * Constant.SecondToMillisecond;
             break;
           }
         case "1":
           {
             WELLERIOManager.DateNextApptImportDate = dtlastImportDate.AddHours(double.Parse(importInterval));
-            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 3600 * 1000;
+            WELLERIOManager.TimerInterval = double.Parse(importInterval) * Constant.HourToSecond * Constant.SecondToMillisecond;
             break;
           }
         case "2":
           {
             WELLERIOManager.DateNextApptImportDate = dtlastImportDate.AddDays(double.Parse(importInterval));
-            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 24 * 3600 * 1000;
+            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 24 * Constant.HourToSecond * Constant.SecondToMillisecond;
             break;
           }
         case "3":
           {
             WELLERIOManager.DateNextApptImportDate = dtlastImportDate.AddDays(double.Parse(importInterval) * 7);
-            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 24 * 7 * 3600 * 1000;
+            WELLERIOManager.TimerInterval = double.Parse(importInterval) * 24 * 7 * Constant.HourToSecond * Constant.SecondToMillisecond;
             break;
           }
         default:

@@ -276,11 +276,11 @@ namespace EvnoVel
                 SetTimerInterval();
                 if (!String.IsNullOrEmpty(ConfigInfo.GetAttribute("LogLevel")))
                 {
-                    if (ConfigInfo.GetAttribute("LogLevel").Equals("1"))
+                    if (ConfigInfo.GetAttribute("LogLevel").Equals(Constant.LogLevelExtend))
                     {
                         _logger.ExtendLog("Extended logging is enabled.");
                     }
-                    else if (ConfigInfo.GetAttribute("LogLevel").Equals("0"))
+                    else if (ConfigInfo.GetAttribute("LogLevel").Equals(Constant.LogLevelBasic))
                     {
                         _logger.BasicLog("Normal logging is enabled.");
                     }
@@ -772,7 +772,7 @@ namespace EvnoVel
         {
             if (!String.IsNullOrEmpty(ConfigInfo.GetAttribute("CalRefresh")))
             {
-                if (ConfigInfo.GetAttribute("CalRefresh").Equals("0"))
+                if (ConfigInfo.GetAttribute("CalRefresh").Equals(Constant.IsDisable))
                 {
                     Utils.ShowMessage(MessageResource.CalendarDisabled, IconType.Icon_Info);
                     _logger.BasicLog("Did not get Appointments due to Calendar Integration being disabled.");
@@ -791,7 +791,7 @@ namespace EvnoVel
         {
             if (!String.IsNullOrEmpty(ConfigInfo.GetAttribute("ConRefresh")))
             {
-                if (ConfigInfo.GetAttribute("ConRefresh").Equals("0"))
+                if (ConfigInfo.GetAttribute("ConRefresh").Equals(Constant.IsDisable))
                 {
                     Utils.ShowMessage(MessageResource.ContactDisabled, IconType.Icon_Info);
                     _logger.BasicLog("Did not Get Contacts due to Contact Integration being disabled.");
@@ -1342,13 +1342,13 @@ namespace EvnoVel
             double timeInterval = double.Parse(ConfigInfo.GetAttribute("QueryTimeOut"));
             if (timeInterval > Constant.MaxQueryTimeOut)
             {
-                TimeOutInterval = Constant.MaxQueryTimeOut * 1000;
+                TimeOutInterval = Constant.MaxQueryTimeOut * Constant.SecondToMillisecond;
             }
             else if (timeInterval <= Constant.MinQueryTimeOut)
             {
-                TimeOutInterval = Constant.MinQueryTimeOut * 1000;
+                TimeOutInterval = Constant.MinQueryTimeOut * Constant.SecondToMillisecond;
             }
-            else TimeOutInterval = timeInterval * 1000;
+            else TimeOutInterval = timeInterval * Constant.SecondToMillisecond;
         }
 
         private static void BackGroundCalendarItemTimer(ATTimer timer)
@@ -1367,7 +1367,7 @@ namespace EvnoVel
                     _logger.ExtendLog("Outlook is work offline, the automatic sync don't work at the moment.");
                     return;
                 }
-                if (!string.IsNullOrEmpty(ConfigInfo.GetAttribute("CalRefInterval")) && ConfigInfo.GetAttribute("CalRefInterval").Equals("1") && DateTime.Now > DateNextApptImportDate && !IsItemProcess)
+                if (!string.IsNullOrEmpty(ConfigInfo.GetAttribute("CalRefInterval")) && ConfigInfo.GetAttribute("CalRefInterval").Equals(Constant.IsEnable) && DateTime.Now > DateNextApptImportDate && !IsItemProcess)
                 {
                     DateTime now1 = DateTime.Now;
                     DateTime start = Utils.GetCalendarImportStartDate(now1);
@@ -1388,7 +1388,7 @@ namespace EvnoVel
                 }
                 if (IsSyncContact && !IsItemProcess)
                 {
-                    bool isOwner = WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == "1" ? true : false;
+                    bool isOwner = WELLERIOManager.ConfigInfo.GetAttribute("ConAcctOwn") == Constant.IsEnable ? true : false;
                     ThisAddIn.GetDataRequestType = Constant.RequestSystem;
                     ImportContacts(WELLERIOManager.ContactUrl, false, isOwner);
                     IsSyncContact = false;
