@@ -56,7 +56,7 @@ namespace EvnoVel
             this.myTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.Register);
             // The handler is subscribed once per instance and the timer repeats until Stop is
             // called.
-            this.OnTimer += new TimerEventHandler(timerEvent.Invoke);
+            this.OnTimer += timerEvent;
             myTimer.AutoReset = true;
 
             this.Browser = browser;

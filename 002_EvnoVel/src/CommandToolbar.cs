@@ -772,7 +772,7 @@ namespace EvnoVel
 
                         if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInToolbar")) && node.GetAttribute("DisplayInToolbar").Equals(IsDisplay))
                         {
-                            menuTable[node.GetAttribute("Name") + "T"] = (CommandBarButton)parentToolbar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarButton;
+                            menuTable[node.GetAttribute("Name") + "T"] = (CommandBarButton)parentToolbar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
                             ((CommandBarButton)menuTable[node.GetAttribute("Name") + "T"]).DescriptionText = Guid.NewGuid().ToString();
 
                             SetButtonStatus(node, (CommandBarButton)menuTable[node.GetAttribute("Name") + "T"], disable, false);
@@ -790,7 +790,7 @@ namespace EvnoVel
                         //short cut button
                         if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInMenu")) && node.GetAttribute("DisplayInMenu").Equals(IsDisplay))
                         {
-                            menuTable[node.GetAttribute("Name") + "M"] = (CommandBarButton)parentMenu.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarButton;
+                            menuTable[node.GetAttribute("Name") + "M"] = (CommandBarButton)parentMenu.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
                             ((CommandBarButton)menuTable[node.GetAttribute("Name") + "M"]).DescriptionText = Guid.NewGuid().ToString();
 
                             SetButtonStatus(node, (CommandBarButton)menuTable[node.GetAttribute("Name") + "M"], disable, false);
@@ -798,7 +798,7 @@ namespace EvnoVel
 
                         if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInToolbar")) && node.GetAttribute("DisplayInToolbar").Equals(IsDisplay))
                         {
-                            menuTable[node.GetAttribute("Name") + "T"] = (CommandBarButton)parentToolbar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarButton;
+                            menuTable[node.GetAttribute("Name") + "T"] = (CommandBarButton)parentToolbar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
                             ((CommandBarButton)menuTable[node.GetAttribute("Name") + "T"]).DescriptionText = Guid.NewGuid().ToString();
 
                             SetButtonStatus(node, (CommandBarButton)menuTable[node.GetAttribute("Name") + "T"], disable, false);

@@ -967,7 +967,7 @@ namespace EvnoVel
 					        connectUrl = WELLERIOManager.GetURL(tmpUrl);
 					        for (int i = 0; i < outlookMail.Attachments.Count; i++)
 					        {
-						        Attachment attach = (Attachment)outlookMail.Attachments[i];
+						        Attachment attach = outlookMail.Attachments[i];
 						        if (TryToUploadAttachments(connectUrl, request, attach))
 						        {
 							        logger.ExtendLog("Upload File= " + attach.FileName);

@@ -338,7 +338,7 @@ namespace EvnoVel
         {
             Outlook._Application app = Globals.ThisAddIn.Application;
             object storeId = (app.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts)).StoreID;
-            return (app.Session as Outlook._NameSpace).GetItemFromID(id, storeId) as Outlook.ContactItem;
+            return app.Session.GetItemFromID(id, storeId) as Outlook.ContactItem;
         }
 
         #endregion
@@ -464,7 +464,7 @@ namespace EvnoVel
                 // entryid must name a contact in the default contacts store; otherwise item is
                 // null and the method throws partway through, with the progress dialog still
                 // shown.
-                Outlook.ContactItem item = (app.Session as Outlook._NameSpace).GetItemFromID(node.GetAttribute("entryid"), storeId) as Outlook.ContactItem;
+                Outlook.ContactItem item = app.Session.GetItemFromID(node.GetAttribute("entryid"), storeId) as Outlook.ContactItem;
                 Outlook.UserProperties props = item.UserProperties;
                 SetUserProperty("ATConContactID", node.GetAttribute("newcontactid"), props);
                 SetUserProperty("ATConAccountID", node.GetAttribute("newaccountid"), props);
@@ -917,7 +917,7 @@ namespace EvnoVel
 
             foreach (DomNode node in nList)
             {
-                Outlook.AppointmentItem item = (app.Session as Outlook._NameSpace).GetItemFromID(node.GetAttribute("entryid"), storeId) as Outlook.AppointmentItem;
+                Outlook.AppointmentItem item = app.Session.GetItemFromID(node.GetAttribute("entryid"), storeId) as Outlook.AppointmentItem;
                 Outlook.UserProperties props = item.UserProperties;
                 SetUserProperty("ATCalTodoID", node.GetAttribute("newtodoid"), props);
                 SetUserProperty("ATCalAccountID", node.GetAttribute("newaccountid"), props);
@@ -944,7 +944,7 @@ namespace EvnoVel
             for (int i = 0; i < nList.Count; i++)
             {
                 DomNode node = nList[i];
-                Outlook.AppointmentItem item = (app.Session as Outlook._NameSpace).GetItemFromID(node.GetAttribute("entryID"), storeId) as Outlook.AppointmentItem;
+                Outlook.AppointmentItem item = app.Session.GetItemFromID(node.GetAttribute("entryID"), storeId) as Outlook.AppointmentItem;
 
                 // For a recurring series the IDs go on the single occurrence named by startdate.
                 // If GetOccurrence fails, the error is logged and the IDs are written to the

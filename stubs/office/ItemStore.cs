@@ -137,7 +137,7 @@ namespace Microsoft.Office.Interop.Outlook
         /// </summary>
         internal OutlookItem Read(XElement record, MAPIFolder folder)
         {
-            OutlookItem item = record.Name == "ContactItem" ? (OutlookItem)new ContactItem(app) : record.Name == "AppointmentItem" ? (OutlookItem)new AppointmentItem(app) : new MailItem(app);
+            OutlookItem item = record.Name == "ContactItem" ? new ContactItem(app) : record.Name == "AppointmentItem" ? (OutlookItem)new AppointmentItem(app) : new MailItem(app);
             item.Folder = folder;
             item.Load(record);
             return item;
