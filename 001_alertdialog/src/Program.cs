@@ -39,7 +39,6 @@ namespace alertdialog
             String strClassName = "#32770";
             String strWindowName = "Norroro MS Outlook Extension";
             IntPtr lngWindowHandle = new IntPtr(0);
-            IntPtr lngControlHandle = new IntPtr(0);
 
 
             lngWindowHandle = FindWindow(strClassName, strWindowName);

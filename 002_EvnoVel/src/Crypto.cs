@@ -22,8 +22,7 @@ namespace EvnoVel
 
         public static string EncryptText(string text, string key)
         {
-            SymmetricAlgorithm algorithm = GetRijndaelEncryptionManager(key);
-            return EncryptText(text, algorithm);
+            return EncryptText(text, GetRijndaelEncryptionManager(key));
         }
 
         public static string EncryptText(string text, SymmetricAlgorithm algorithm)
@@ -46,8 +45,7 @@ namespace EvnoVel
 
         public static string DecryptText(string text, string key)
         {
-            SymmetricAlgorithm algorithm = GetRijndaelEncryptionManager(key);
-            return DecryptText(text, algorithm);
+            return DecryptText(text, GetRijndaelEncryptionManager(key));
         }
 
         public static string DecryptText(string encryptedText, SymmetricAlgorithm algorithm)

@@ -42,8 +42,7 @@ namespace EvnoVel
 
                     // Only the path text naming the previous user is swapped. A path that does not
                     // contain that name is saved unchanged.
-                    string lastUserLogFile = logFile.Replace(lastUser, windowsUser);
-                    rh.Save("LogFile", lastUserLogFile);
+                    rh.Save("LogFile", logFile.Replace(lastUser, windowsUser));
 
                     rh.Save("LastUser", windowsUser);
 

@@ -83,8 +83,7 @@ namespace EvnoVel
             logger.ExtendLog("About to call HTTP with web string:" + urlGetCalItemsRemovedPassword);
             HttpRequest request = new HttpRequest();
             ATTimer timer = new ATTimer(WELLERIOManager.TimeOutInterval, new ATTimer.TimerEventHandler(WELLERIOManager.KillProcess), request);
-            string strXML = string.Empty;                
-            strXML = request.LoginRequest(urlGetCalItems);
+            string strXML = request.LoginRequest(urlGetCalItems);
             logger.ExtendLog("HTTP invoked. Return string: " + strXML);
             timer.Stop();
             return strXML;
@@ -963,8 +962,7 @@ namespace EvnoVel
 				        // count is zero or less, the step fails without a request.
 				        if (TryToPreLogin(loginurl, request))
 				        {
-					        string tmpUrl = Constant.ServiceTicketUploadURL;
-					        connectUrl = WELLERIOManager.GetURL(tmpUrl);
+					        connectUrl = WELLERIOManager.GetURL(Constant.ServiceTicketUploadURL);
 					        for (int i = 0; i < outlookMail.Attachments.Count; i++)
 					        {
 						        Attachment attach = outlookMail.Attachments[i];

@@ -530,9 +530,7 @@ namespace EvnoVel
 
                     if (Attachments != null && Attachments.Count > 0)
                     {
-                        AttachmentCompareClass comparation = new AttachmentCompareClass();
-
-                        Attachments.Sort(comparation);
+                        Attachments.Sort(new AttachmentCompareClass());
 
                         string tempTargetFile = UploadDirectory + "\\" + FolderName;
                         // Part files are named FolderName plus a three-digit suffix starting at

@@ -187,7 +187,6 @@ namespace EvnoVel
 
             Outlook.ItemProperties prop = item.ItemProperties;
             Outlook.UserProperties useProp = item.UserProperties;
-            IEnumerator keys = node.GetAttributeKeys();
 
             int len = "business/".Length;
             IEnumerator children = node.GetChildren();
@@ -594,7 +593,6 @@ namespace EvnoVel
         public static bool CompareCalendarItem(DomNode node, Outlook.AppointmentItem item)
         {
             Outlook.ItemProperties prop = item.ItemProperties;
-            IEnumerator keys = node.GetAttributeKeys();
 
             foreach (string key in ImportCalendarMap.Keys)
             {
@@ -621,7 +619,6 @@ namespace EvnoVel
         {
             Outlook.ItemProperties prop = item.ItemProperties;
             Outlook.UserProperties p = item.UserProperties;
-            IEnumerator keys = node.GetAttributeKeys();
 
             foreach (string key in ImportCalendarMap.Keys)
             {
@@ -1236,7 +1233,6 @@ namespace EvnoVel
             node.SetAttribute("is_recurring", isRecurring ? "true" : "false");
             string start = item.Start.ToString("s");
             string end = item.End.ToString("s");
-            DateTime end2 = item.End.AddDays(-1);
             // All-day items run from midnight to the next midnight, so the end is pulled back one
             // day. For example, Start 2020-03-05T00:00:00 and End 2020-03-06T00:00:00 become
             // "2020-03-05 00:01" and "2020-03-05 23:59".

@@ -132,7 +132,6 @@ namespace EvnoVel
     /// </summary>
     public string CallbackGetRibbonContent(IRibbonControl control)
     {
-      string ribbonCustomUi;
       string buttonContent = "";
       string menuContent =
         "<menu xmlns=\"http://schemas.microsoft.com/office/2006/01/customui\">";
@@ -148,8 +147,7 @@ namespace EvnoVel
         createFromEmailList.Add(item.GetAttribute("Name"), item);
       }
       menuContent += buttonContent + " </menu>";
-      ribbonCustomUi = menuContent;
-      return ribbonCustomUi;
+      return menuContent;
     }
 
     public void ActionsOnEmail(IRibbonControl control)

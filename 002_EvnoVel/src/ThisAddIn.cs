@@ -182,8 +182,7 @@ namespace EvnoVel
         {
             try
             {
-                string localConfigStr = Utils.GetConfigSection("MS_Outlook_Extension");
-                XmlDomHelper localConfigDomHelper = new XmlDomHelper(localConfigStr);
+                XmlDomHelper localConfigDomHelper = new XmlDomHelper(Utils.GetConfigSection("MS_Outlook_Extension"));
 
                 DomNode configNode = localConfigDomHelper.ReadNode<DomNode>("/MS_Outlook_Extension");
                 if(configNode == null || configNode.GetAttributes().Count ==0)

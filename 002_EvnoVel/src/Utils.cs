@@ -471,10 +471,9 @@ namespace EvnoVel
         {
           string fileName = Path.GetFileName(item);
 
-          byte[] b = new UTF8Encoding().GetBytes(fileName);
           // Entry names are stored as Base64 of the UTF-8 name so any characters survive;
           // GetZipEntry decodes them the same way.
-          fileName = Convert.ToBase64String(b);
+          fileName = Convert.ToBase64String(new UTF8Encoding().GetBytes(fileName));
 
           var entry = new ZipEntry(fileName);
           entry.DateTime = System.DateTime.Now;

@@ -184,8 +184,7 @@ namespace EvnoVel
                 {
                     if (parentNode.NodeType == XmlNodeType.Element)
                     {
-                        T node = this.ReadNode<T>(parentNode);
-                        list.Add(node);
+                        list.Add(this.ReadNode<T>(parentNode));
                     }
                 }
             }
@@ -202,8 +201,7 @@ namespace EvnoVel
                 {
                     if (node.NodeType == XmlNodeType.Element)
                     {
-                        T node2 = this.ReadNode<T>(node);
-                        list.Add(node2);
+                        list.Add(this.ReadNode<T>(node));
                     }
                 }
             }
