@@ -53,7 +53,7 @@ namespace EvnoVel
             // not the UI thread.
             this.myTimer.Start();
 
-            this.myTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.Register);
+            this.myTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.MyTimer_Elapsed);
             // The handler is subscribed once per instance and the timer repeats until Stop is
             // called.
             this.OnTimer += timerEvent;
@@ -62,7 +62,7 @@ namespace EvnoVel
             this.Browser = browser;
             this.Request = httpRequest;
         }
-        private void Register(Object o, System.Timers.ElapsedEventArgs e)
+        private void MyTimer_Elapsed(Object o, System.Timers.ElapsedEventArgs e)
         {
                     this.OnTimer(this);
         }

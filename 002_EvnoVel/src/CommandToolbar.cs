@@ -660,7 +660,7 @@ namespace EvnoVel
                 return;
             }
 
-            CommandBarPopup te;
+            CommandBarPopup barPopup;
             // These carry over between siblings, so a node that creates no popup hands its
             // children the popup made by an earlier sibling.
             CommandBarPopup menu = null;
@@ -693,12 +693,12 @@ namespace EvnoVel
 
                     if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInToolbar")) && node.GetAttribute("DisplayInToolbar").Equals(IsDisplay))
                     {
-                        te = this.barTopCommand.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
-                        te.DescriptionText = Guid.NewGuid().ToString();
+                        barPopup = this.barTopCommand.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
+                        barPopup.DescriptionText = Guid.NewGuid().ToString();
 
-                        SetButtonStatus(node, te, disable, false);
+                        SetButtonStatus(node, barPopup, disable, false);
 
-                        toolbar = te;
+                        toolbar = barPopup;
                     }
 
                     if (node.GetSubMenuListCount() > 0)
@@ -712,22 +712,22 @@ namespace EvnoVel
                     {
                         if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInMenu")) && node.GetAttribute("DisplayInMenu").Equals(IsDisplay))
                         {
-                            CommandBarPopup me = parentMenu.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
-                            me.DescriptionText = Guid.NewGuid().ToString();
+                            CommandBarPopup menuPopup = parentMenu.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
+                            menuPopup.DescriptionText = Guid.NewGuid().ToString();
 
-                            SetButtonStatus(node, me, disable, false);
+                            SetButtonStatus(node, menuPopup, disable, false);
 
-                            menu = me;
+                            menu = menuPopup;
                         }
 
                         if (!string.IsNullOrEmpty(node.GetAttribute("DisplayInToolbar")) && node.GetAttribute("DisplayInToolbar").Equals(IsDisplay))
                         {
-                            CommandBarPopup to = parentToolbar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
-                            to.DescriptionText = Guid.NewGuid().ToString();
+                            CommandBarPopup toolbarPopup = parentToolbar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
+                            toolbarPopup.DescriptionText = Guid.NewGuid().ToString();
 
-                            SetButtonStatus(node, to, disable, false);
+                            SetButtonStatus(node, toolbarPopup, disable, false);
 
-                            toolbar = to;
+                            toolbar = toolbarPopup;
                         }
 
                         // Int32.Parse throws FormatException on a non-numeric value. That stops
@@ -736,12 +736,12 @@ namespace EvnoVel
                         {
                             // A level-2 popup with a hot-button number is placed directly on the
                             // bar and replaces the toolbar parent passed to its children.
-                            te = this.barTopCommand.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
-                            te.DescriptionText = Guid.NewGuid().ToString();
+                            barPopup = this.barTopCommand.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, Type.Missing, true) as CommandBarPopup;
+                            barPopup.DescriptionText = Guid.NewGuid().ToString();
 
-                            SetButtonStatus(node, te, disable, true);
+                            SetButtonStatus(node, barPopup, disable, true);
 
-                            toolbar = te;
+                            toolbar = barPopup;
                         }
                     }
 

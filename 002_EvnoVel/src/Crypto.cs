@@ -81,12 +81,12 @@ namespace EvnoVel
 
             SHA256Managed hash = new SHA256Managed();
             RijndaelManaged encryptionManager = new RijndaelManaged();
-            MD5CryptoServiceProvider viManager = new MD5CryptoServiceProvider();
+            MD5CryptoServiceProvider ivManager = new MD5CryptoServiceProvider();
 
             encryptionManager.KeySize = 256;
             encryptionManager.Key = hash.ComputeHash(keyToByteArray);
             encryptionManager.BlockSize = 128;
-            encryptionManager.IV = viManager.ComputeHash(keyToByteArray);
+            encryptionManager.IV = ivManager.ComputeHash(keyToByteArray);
 
             return encryptionManager;
         }

@@ -21,7 +21,7 @@ namespace EvnoVel
 
         public System.ComponentModel.IContainer components;
         public System.Windows.Forms.ProgressBar autoProgressBar;
-        public System.Windows.Forms.Label lbl1;
+        public System.Windows.Forms.Label lblDisplayText;
         public System.Windows.Forms.Button btnCancel;
 
         /// <summary>
@@ -63,11 +63,11 @@ namespace EvnoVel
             // it when drawing.
             _positionValue++;
             _displayText = text;
-            if (lbl1.InvokeRequired == true)
+            if (lblDisplayText.InvokeRequired == true)
             {
                 // Invoke is synchronous, so Step returns only after the UI thread has redrawn the
                 // bar and label.
-                lbl1.Invoke(new MethodInvoker(Progress));
+                lblDisplayText.Invoke(new MethodInvoker(Progress));
             }
             else
             {
@@ -111,7 +111,7 @@ namespace EvnoVel
             {
                 // The label is cleared on hide so the next show does not display the previous
                 // step's text.
-                this.lbl1.Text = string.Empty;
+                this.lblDisplayText.Text = string.Empty;
                 this.Hide();
             }
         }
@@ -155,7 +155,7 @@ namespace EvnoVel
                 // Assigning a Value above Maximum throws, so it is capped: after Reset(3) and four
                 // Steps, the position is 4 but the bar shows 3.
                 autoProgressBar.Value = Math.Min(_positionValue, _maxValue);
-                lbl1.Text = _displayText;
+                lblDisplayText.Text = _displayText;
                 this.Refresh();
                  
             }
@@ -189,7 +189,7 @@ namespace EvnoVel
         public void InitializeComponent()
         {
             this.autoProgressBar = new System.Windows.Forms.ProgressBar();
-            this.lbl1 = new System.Windows.Forms.Label();
+            this.lblDisplayText = new System.Windows.Forms.Label();
             this.btnCancel = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
@@ -201,13 +201,13 @@ namespace EvnoVel
             this.autoProgressBar.TabIndex = 4;
             this.autoProgressBar.UseWaitCursor = true;
             // 
-            // lbl1
+            // lblDisplayText
             // 
-            this.lbl1.Location = new System.Drawing.Point(17, 49);
-            this.lbl1.Name = "lbl1";
-            this.lbl1.Size = new System.Drawing.Size(353, 23);
-            this.lbl1.TabIndex = 3;
-            this.lbl1.UseWaitCursor = true;
+            this.lblDisplayText.Location = new System.Drawing.Point(17, 49);
+            this.lblDisplayText.Name = "lblDisplayText";
+            this.lblDisplayText.Size = new System.Drawing.Size(353, 23);
+            this.lblDisplayText.TabIndex = 3;
+            this.lblDisplayText.UseWaitCursor = true;
             // 
             // btnCancel
             // 
@@ -230,7 +230,7 @@ namespace EvnoVel
             this.ClientSize = new System.Drawing.Size(404, 109);
             this.ControlBox = false;
             this.Controls.Add(this.btnCancel);
-            this.Controls.Add(this.lbl1);
+            this.Controls.Add(this.lblDisplayText);
             this.Controls.Add(this.autoProgressBar);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
             this.Name = "FrmProgressBar";

@@ -15,7 +15,7 @@ namespace EvnoVel
         private string _password;
 
         private System.ComponentModel.IContainer components = null;
-        private System.Windows.Forms.Label label7;
+        private System.Windows.Forms.Label labelTitle;
         private System.Windows.Forms.Label labelOtp;
         private System.Windows.Forms.TextBox textBoxOtpToken;
         private System.Windows.Forms.Button cmdOK;
@@ -138,7 +138,7 @@ namespace EvnoVel
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmSecondFactor));
-            this.label7 = new System.Windows.Forms.Label();
+            this.labelTitle = new System.Windows.Forms.Label();
             this.labelOtp = new System.Windows.Forms.Label();
             this.textBoxOtpToken = new System.Windows.Forms.TextBox();
             this.cmdOK = new System.Windows.Forms.Button();
@@ -147,18 +147,18 @@ namespace EvnoVel
             this.textBoxOTPEmailWarning = new System.Windows.Forms.TextBox();
             this.SuspendLayout();
             // 
-            // label7
+            // labelTitle
             // 
-            this.label7.BackColor = System.Drawing.Color.FromArgb(102, 153, 204);
-            this.label7.Dock = System.Windows.Forms.DockStyle.Top;
-            this.label7.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label7.ForeColor = System.Drawing.SystemColors.ActiveCaptionText;
-            this.label7.Location = new System.Drawing.Point(0, 0);
-            this.label7.Name = "label7";
-            this.label7.Size = new System.Drawing.Size(284, 32);
-            this.label7.TabIndex = 11;
-            this.label7.Text = "   MS Outlook Extension - OTP Token";
-            this.label7.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.labelTitle.BackColor = System.Drawing.Color.FromArgb(102, 153, 204);
+            this.labelTitle.Dock = System.Windows.Forms.DockStyle.Top;
+            this.labelTitle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.labelTitle.ForeColor = System.Drawing.SystemColors.ActiveCaptionText;
+            this.labelTitle.Location = new System.Drawing.Point(0, 0);
+            this.labelTitle.Name = "labelTitle";
+            this.labelTitle.Size = new System.Drawing.Size(284, 32);
+            this.labelTitle.TabIndex = 11;
+            this.labelTitle.Text = "   MS Outlook Extension - OTP Token";
+            this.labelTitle.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // labelOtp
             // 
@@ -239,7 +239,7 @@ namespace EvnoVel
             this.Controls.Add(this.cmdOK);
             this.Controls.Add(this.textBoxOtpToken);
             this.Controls.Add(this.labelOtp);
-            this.Controls.Add(this.label7);
+            this.Controls.Add(this.labelTitle);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "FrmSecondFactor";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;

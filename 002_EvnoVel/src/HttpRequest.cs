@@ -369,13 +369,13 @@ namespace EvnoVel
         public bool UploadAttachments(string url, string fileName, bool zipped, string parentObjectId, string destinationType, string publishStatus)
         {
             logger.ExtendLog("UploadAttachments() function start : url=" + url + ";fileName=" + fileName + ";parentObjectId=" + parentObjectId + ";destinationType=" + destinationType + ";publishStatus=" + publishStatus);
-            bool flag = false;
+            bool uploaded = false;
             // An upload needs an existing session. Without one, this returns false and sends
             // nothing.
             if (HttpRequest.CookieContainer == null)
             {
                 logger.BasicLog("UploadAttachments() function Failed: HttpRequest.cookieContainer is null.");
-                return flag;
+                return uploaded;
             }
 
             try
@@ -407,7 +407,7 @@ namespace EvnoVel
                 Match m = upload.Match(sRet);
                 if (m.Success)
                 {
-                    flag = true;
+                    uploaded = true;
                     logger.BasicLog("UploadAttachments Succeed.");
                 }
                 else
@@ -442,7 +442,7 @@ namespace EvnoVel
             }
 
             logger.ExtendLog("UploadAttachments() function end");
-            return flag;
+            return uploaded;
         }
 
         /// <summary>
@@ -482,7 +482,7 @@ namespace EvnoVel
             styleBuilder.Append("Content-Type: application/upload\r\n\r\n");
 
             // Saved after the information submitted, postion behind the specified file
-            byte[] data1 = encoding.GetBytes(styleBuilder.ToString());
+            byte[] headerBytes = encoding.GetBytes(styleBuilder.ToString());
 
             // File stream
             FileStream file = null;
@@ -493,23 +493,23 @@ namespace EvnoVel
                 file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
                 // The file data
-                byte[] data2 = new byte[file.Length];
+                byte[] fileBytes = new byte[file.Length];
 
-                file.Read(data2, 0, Convert.ToInt32(file.Length));
+                file.Read(fileBytes, 0, Convert.ToInt32(file.Length));
                 file.Close();
                 file = null;
 
                 // The leading newline ends the file part before the closing delimiter.
                 string postFormEnd = Environment.NewLine + "--" + Boundary + "--" + Environment.NewLine;
 
-                byte[] data3 = encoding.GetBytes(postFormEnd);
+                byte[] footerBytes = encoding.GetBytes(postFormEnd);
 
                 // Combining MemoryStream data
-                int length = data1.Length + data2.Length + data3.Length;
+                int length = headerBytes.Length + fileBytes.Length + footerBytes.Length;
                 byte[] data = new byte[length];
-                Array.Copy(data1, 0, data, 0, data1.Length);
-                Array.Copy(data2, 0, data, data1.Length, data2.Length);
-                Array.Copy(data3, 0, data, data1.Length + data2.Length, data3.Length);
+                Array.Copy(headerBytes, 0, data, 0, headerBytes.Length);
+                Array.Copy(fileBytes, 0, data, headerBytes.Length, fileBytes.Length);
+                Array.Copy(footerBytes, 0, data, headerBytes.Length + fileBytes.Length, footerBytes.Length);
                 return data;
             }
             catch (Exception ex)

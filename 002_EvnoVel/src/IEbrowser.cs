@@ -178,13 +178,13 @@ namespace EvnoVel
             if (url.IndexOf(Constant.PreLoginUrlStr) > 0)
             {
                 // Hashtable.Add throws if the caller already supplied "username" or "password".
-                // The same holds for a cookie name in CookiesHeader that is already a key.
+                // The same holds for a cookie name in AddCookiesToPostData that is already a key.
                 postdata.Add("username", WELLERIOManager.UserInfo.GetAttribute("Username"));
                 postdata.Add("password", WELLERIOManager.UserInfo.GetAttribute("Password"));
             }
             // Cookies for this URL are sent as ordinary form fields, so they go out in the POST
             // body and not as a Cookie header.
-            CookiesHeader(url, ref postdata);
+            AddCookiesToPostData(url, ref postdata);
             StringBuilder stringBuider = new StringBuilder();
             // Hashtable order is unspecified, so the field order in the body can differ from run
             // to run.
@@ -527,18 +527,18 @@ namespace EvnoVel
             return tempUrl;
         }
 
-        private void CookiesHeader(string url, ref Hashtable postData)
+        private void AddCookiesToPostData(string url, ref Hashtable postData)
         {
-            CookieContainer str = HttpRequest.CookieContainer;
-            if (str == null)
+            CookieContainer cookieContainer = HttpRequest.CookieContainer;
+            if (cookieContainer == null)
             {
                 return;
             }
             // new Uri throws on a relative or malformed URL.
             Uri uri = new Uri(url);
-            foreach (Cookie cooky in str.GetCookies(uri))
+            foreach (Cookie cookie in cookieContainer.GetCookies(uri))
             {
-                postData.Add(cooky.Name, cooky.Value);
+                postData.Add(cookie.Name, cookie.Value);
             }
         }
 

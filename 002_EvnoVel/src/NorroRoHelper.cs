@@ -21,7 +21,7 @@ namespace EvnoVel
 		private string connectUrl, loginurl;
 		private Hashtable postData;
 		private string contactNoteUrl;
-		private Hashtable postData1;
+		private Hashtable notePostData;
 		private static Logger logger = new Logger(typeof(NorroRoHelper));
 		private bool step1;
 		private OlMail outlookMail;
@@ -50,13 +50,13 @@ namespace EvnoVel
         /// </summary>
         public IEbrowser Browser { get { return browser; } }
 
-		public static string ImportNorroroItems(string urlGetCalItems)
+		public static string ImportNorroroItems(string url)
 		{
 			// Masks the password before the URL is logged. Only the URL-encoded form of the stored
 			// password is matched, so the URL is logged unchanged if the password was encoded
 			// differently or is absent.
-			string urlGetCalItemsRemovedPassword = urlGetCalItems.Replace("&password=" + Utils.UrlEncode(WELLERIOManager.UserInfo.GetAttribute("Password")), "&password=****");
-			logger.ExtendLog("About to call HTTP with web string:" + urlGetCalItemsRemovedPassword);
+			string urlRemovedPassword = url.Replace("&password=" + Utils.UrlEncode(WELLERIOManager.UserInfo.GetAttribute("Password")), "&password=****");
+			logger.ExtendLog("About to call HTTP with web string:" + urlRemovedPassword);
 			HttpRequest request = new HttpRequest();
 			// The timer calls WELLERIOManager.KillProcess with this request if the call outlasts
 			// TimeOutInterval. It must be stopped after the request returns, or a finished call
@@ -66,7 +66,7 @@ namespace EvnoVel
             String postString = String.Empty;
 
             // The empty post string is passed on to the request unchanged.
-            string strXML = request.Request(urlGetCalItems, postString);
+            string strXML = request.Request(url, postString);
 			
             logger.ExtendLog("HTTP invoked.");
 			timer.Stop();
@@ -77,13 +77,13 @@ namespace EvnoVel
         /// Same flow as ImportNorroroItems, but it uses the login request and logs the full
         /// response. The address parameter is not read here.
         /// </summary>
-        public static string ImportNorroroItemsForCheckLogin(string urlGetCalItems, string address)
+        public static string ImportNorroroItemsForCheckLogin(string url, string address)
         {
-            string urlGetCalItemsRemovedPassword = urlGetCalItems.Replace("&password=" + Utils.UrlEncode(WELLERIOManager.UserInfo.GetAttribute("Password")), "&password=****");
-            logger.ExtendLog("About to call HTTP with web string:" + urlGetCalItemsRemovedPassword);
+            string urlRemovedPassword = url.Replace("&password=" + Utils.UrlEncode(WELLERIOManager.UserInfo.GetAttribute("Password")), "&password=****");
+            logger.ExtendLog("About to call HTTP with web string:" + urlRemovedPassword);
             HttpRequest request = new HttpRequest();
             ATTimer timer = new ATTimer(WELLERIOManager.TimeOutInterval, new ATTimer.TimerEventHandler(WELLERIOManager.KillProcess), request);
-            string strXML = request.LoginRequest(urlGetCalItems);
+            string strXML = request.LoginRequest(url);
             logger.ExtendLog("HTTP invoked. Return string: " + strXML);
             timer.Stop();
             return strXML;
@@ -161,15 +161,15 @@ namespace EvnoVel
 						{
                             // Turns "\r\n" followed by a non-breaking space into a plain line
                             // break before trimming.
-                            string multipBody = outlookMail.GetAttribute("Body").Replace("\r\n\u00A0", "\r\n").Trim();
+                            string body = outlookMail.GetAttribute("Body").Replace("\r\n\u00A0", "\r\n").Trim();
 
                             // An empty body is posted as a single space rather than an empty
                             // value.
-                            if (multipBody == null || multipBody.Length == 0)
-                                multipBody = " ";
+                            if (body == null || body.Length == 0)
+                                body = " ";
 
 							postData.Add("Subject", outlookMail.GetAttribute("Subject"));
-							postData.Add("Body", multipBody);
+							postData.Add("Body", body);
 							postData.Add("Sender", outlookMail.GetAttribute("SenderName"));
 							postData.Add("Received", outlookMail.GetAttribute("ReceivedTime"));
 							postData.Add("Emadd", outlookMail.GetAttribute("SenderEmailAddress"));
@@ -211,7 +211,7 @@ namespace EvnoVel
 									browser.OnComplete += new IEbrowser.CompleteHandler(this.Complete1);
 								}
 
-								Hashtable test = new Hashtable();
+								Hashtable emptyForm = new Hashtable();
 								//Add Request Type into menu
 								if (!string.IsNullOrEmpty(menu.GetAttribute("RequestType")) && menu.GetAttribute("RequestType").ToString().Length > 0)
 								{
@@ -219,7 +219,7 @@ namespace EvnoVel
 								}
 								// The login page gets an empty form. The mail data is sent only in
 								// the second navigation.
-								browser.Navigate(loginurl, test);
+								browser.Navigate(loginurl, emptyForm);
 							}
 							else
 							{
@@ -253,13 +253,13 @@ namespace EvnoVel
 							if (!string.IsNullOrEmpty(menu.GetAttribute("PreLogin")) && menu.GetAttribute("PreLogin").Equals("1"))
 							{
 								browser.OnComplete += new IEbrowser.CompleteHandler(this.Complete);
-								Hashtable test = new Hashtable();
+								Hashtable emptyForm = new Hashtable();
 								//Add Request Type into menu
 								if (!string.IsNullOrEmpty(menu.GetAttribute("RequestType")) && menu.GetAttribute("RequestType").ToString().Length > 0)
 								{
 									loginurl = Utils.AppendRequestTypeInURL(menu.GetAttribute("RequestType").ToString(), loginurl);
 								}
-								browser.Navigate(loginurl, test);
+								browser.Navigate(loginurl, emptyForm);
 							}
 							else
 							{
@@ -289,13 +289,13 @@ namespace EvnoVel
 						if (!string.IsNullOrEmpty(menu.GetAttribute("PreLogin")) && menu.GetAttribute("PreLogin").Equals("1"))
 						{
 							browser.OnComplete += new IEbrowser.CompleteHandler(this.Complete);
-							Hashtable test = new Hashtable();
+							Hashtable emptyForm = new Hashtable();
 							//Add Request Type into menu
 							if (!string.IsNullOrEmpty(menu.GetAttribute("RequestType")) && menu.GetAttribute("RequestType").ToString().Length > 0)
 							{
 								loginurl = Utils.AppendRequestTypeInURL(menu.GetAttribute("RequestType").ToString(), loginurl);
 							}
-							browser.Navigate(loginurl, test);
+							browser.Navigate(loginurl, emptyForm);
 						}
 						else
 						{
@@ -318,7 +318,7 @@ namespace EvnoVel
 					// The Home menu uses the other window style, passing true instead of false.
 					browser.SetBrowserWindowStyle(true);
 					connectUrl = WELLERIOManager.GetURL(menu.GetAttribute("ConnectUrl"));
-					Hashtable test = new Hashtable();
+					Hashtable emptyForm = new Hashtable();
 						
 					postData.Add("username", WELLERIOManager.UserInfo.GetAttribute("Username"));
 					postData.Add("password", WELLERIOManager.UserInfo.GetAttribute("Password"));
@@ -333,7 +333,7 @@ namespace EvnoVel
 					// The login URL always gets the System request type here, whatever the menu's
 					// RequestType is.
 					loginurl = Utils.AppendRequestTypeInURL(Constant.RequestSystem, loginurl);
-					browser.Navigate(loginurl, test);
+					browser.Navigate(loginurl, emptyForm);
 				}
 			}
 		}
@@ -381,7 +381,7 @@ namespace EvnoVel
 			connectUrl = WELLERIOManager.GetURL(url);
 			this.contactNoteUrl = WELLERIOManager.GetURL(contactNoteUrl);
 			postData = emailParam;
-			postData1 = noteParam;
+			notePostData = noteParam;
 
 			browser = new IEbrowser();
 			browser.SetBrowserWindowStyle(false);
@@ -531,8 +531,8 @@ namespace EvnoVel
 			else if (browser.GetURL().IndexOf(Constant.SendToNorroroUrlStr) > 0)
 			{
 				// Anything other than "true" is treated as a timeout of the send process.
-				string multiResult = browser.GetElementValue("amIComplete");
-				if (multiResult == "true")
+				string isComplete = browser.GetElementValue("amIComplete");
+				if (isComplete == "true")
 				{
 					string multiResultEmails = browser.GetElementValue("multiResultEmails");
 					string failedResultEmails = browser.GetElementValue("failedEmails");
@@ -542,11 +542,11 @@ namespace EvnoVel
 
 					if (failedResultEmails != "|")
 					{
-						// The contact-note page is opened with the leftover addresses. postData1
+						// The contact-note page is opened with the leftover addresses. notePostData
 						// and contactNoteUrl must already be set by the caller.
-						postData1.Add("Emadd", failedResultEmails);
+						notePostData.Add("Emadd", failedResultEmails);
 						browser.Show();
-						browser.Navigate(contactNoteUrl, postData1);
+						browser.Navigate(contactNoteUrl, notePostData);
 					}
 					else
 					{
@@ -848,10 +848,10 @@ namespace EvnoVel
 							if (mc.Success)
 							{
 								string parentObjId = mc.ToString();
-								string[] tmp = parentObjId.Remove(parentObjId.Length - 1).Split('=');
-								if (tmp.Length > 1)
+								string[] parts = parentObjId.Remove(parentObjId.Length - 1).Split('=');
+								if (parts.Length > 1)
 								{
-									parentObjectId = tmp[1];
+									parentObjectId = parts[1];
 									result = parentObjectId;
 								}
 							}
@@ -863,10 +863,10 @@ namespace EvnoVel
 							if (mc.Success)
 							{
 								string publishStat = mc.ToString();
-								string[] tmp = publishStat.Remove(publishStat.Length - 1).Split('=');
-								if (tmp.Length > 1)
+								string[] parts = publishStat.Remove(publishStat.Length - 1).Split('=');
+								if (parts.Length > 1)
 								{
-									publishStatus = tmp[1];
+									publishStatus = parts[1];
 								}
 							}
 
@@ -1049,20 +1049,20 @@ namespace EvnoVel
 					switch (key)
 					{
 						case "UploadAttachments":
-							string w = MessageResource.PublishToAllUser;
+							string publishToAllText = MessageResource.PublishToAllUser;
 							// Note-from-email menus leave out the publish-to-all wording.
 							if (objectName.ToLower() == "addprojectnotefromemail" || objectName.ToLower() == "addtasknotefromemail" || objectName.ToLower() == "addticketnotefromemail")
 							{
-								w = string.Empty;
+								publishToAllText = string.Empty;
 							}
 
 							if (objectName.ToLower() == "addticketnotefromemail")
 							{
-								alertMessage = string.Format(MessageResource.UploadAttachmentsForTicketNote, w);
+								alertMessage = string.Format(MessageResource.UploadAttachmentsForTicketNote, publishToAllText);
 							}
 							else
 							{
-								alertMessage = string.Format(MessageResource.UploadAttachments, localTerm, localTerm, localTerm, w);
+								alertMessage = string.Format(MessageResource.UploadAttachments, localTerm, localTerm, localTerm, publishToAllText);
 							}
 							break;
 						case "ExceedCombinedFileSize":
@@ -1115,7 +1115,7 @@ namespace EvnoVel
 			}
 			return result;
 		}
-        private string GetAddress(string username)
+        private string GetDomain(string username)
         {
             int intAt = username.IndexOf(@"@");
             if (intAt <= 0)
@@ -1143,7 +1143,7 @@ namespace EvnoVel
             browser = new IEbrowser();
             browser.SetBrowserWindowStyle(false);
             browser.OnComplete += new IEbrowser.CompleteHandler(this.CompleteSingleSignon);
-            browser.Navigate(WELLERIOManager.ConfigInfo.GetAttribute("UseSSL") + _address + Constant.LaunchOpenIDConnectUrl + GetAddress(_username));
+            browser.Navigate(WELLERIOManager.ConfigInfo.GetAttribute("UseSSL") + _address + Constant.LaunchOpenIDConnectUrl + GetDomain(_username));
             browser.Show();
         }
 

@@ -523,19 +523,18 @@ namespace EvnoVel
                     }
                     fs.Close();
                     fs = null;
-                    // This local list hides the Attachments property. The entries read from the
-                    // zip are sorted and split here, while ZipFile adds its results to the
-                    // property.
-                    List<Attachment> Attachments = Utils.GetZipEntry(targetFile);
+                    // The entries read from the zip are sorted and split here, while ZipFile adds
+                    // its results to the Attachments property.
+                    List<Attachment> entries = Utils.GetZipEntry(targetFile);
 
-                    if (Attachments != null && Attachments.Count > 0)
+                    if (entries != null && entries.Count > 0)
                     {
-                        Attachments.Sort(new AttachmentCompareClass());
+                        entries.Sort(new AttachmentCompareClass());
 
                         string tempTargetFile = UploadDirectory + "\\" + FolderName;
                         // Part files are named FolderName plus a three-digit suffix starting at
                         // 000, for example "0102153045123000.zip", then "001", and so on.
-                        ZipFile(tempTargetFile, 0, Attachments);
+                        ZipFile(tempTargetFile, 0, entries);
                     }
                 }
                 else
@@ -575,7 +574,7 @@ namespace EvnoVel
 
             long length = 0;
             List<string> files = new List<string>();
-            List<Attachment> lstTemp = new List<Attachment>();
+            List<Attachment> handled = new List<Attachment>();
             for (int i = 0; i < attachments.Count; i++)
             {
                 Attachment att = attachments[i];
@@ -584,7 +583,7 @@ namespace EvnoVel
                     att.Zipped = false;
                     att.FileName = UploadDirectory + "\\" + att.FileName;
 					Attachments.Add(att);
-                    lstTemp.Add(attachments[i]);
+                    handled.Add(attachments[i]);
                 }
                 else
                 {
@@ -595,7 +594,7 @@ namespace EvnoVel
                     length = length + attachments[i].CompressedSize;
                     if (length <= Constant.MaxSingleFileSize)
                     {
-                        lstTemp.Add(attachments[i]);
+                        handled.Add(attachments[i]);
                         files.Add(UploadDirectory + "\\" + attachments[i].FileName);
                     }
                 }
@@ -604,17 +603,17 @@ namespace EvnoVel
 			if (files.Count > 0)
 			{
 				// D3 pads the suffix to three digits, so 0 becomes "000" and 12 becomes "012".
-				string tarFile = targetFile + string.Format("{0:D3}", suffix) + ".zip";
-				Utils.ZipFile(tarFile, files);
-				logger.ExtendLog("zip file success. filename=" + tarFile);
+				string partFile = targetFile + string.Format("{0:D3}", suffix) + ".zip";
+				Utils.ZipFile(partFile, files);
+				logger.ExtendLog("zip file success. filename=" + partFile);
 
 				Attachment attachment = new Attachment();
 				attachment.Zipped = true;
-				attachment.FileName = tarFile;
+				attachment.FileName = partFile;
 
 				Attachments.Add(attachment);
 			}
-            foreach (Attachment att in lstTemp)
+            foreach (Attachment att in handled)
             {
                 attachments.Remove(att);
             }
@@ -626,9 +625,9 @@ namespace EvnoVel
             logger.ExtendLog("end the ZipFile() function.");
         }
 
-        private string GetFilename(string filePath, string fileName)
+        private string GetFilename(string folderPath, string fileName)
         {
-            string target = filePath + "\\" + fileName;
+            string target = folderPath + "\\" + fileName;
             if (!File.Exists(target))
                 return fileName;
 
@@ -641,7 +640,7 @@ namespace EvnoVel
             while (true)
             {
                 strTarget = strName + "_(" + i.ToString() + ")" + ext;
-                target = filePath + "\\" + strTarget;
+                target = folderPath + "\\" + strTarget;
                 if (!File.Exists(target))
                     break;
                 i++;
@@ -655,19 +654,19 @@ namespace EvnoVel
             if (array == null || array.Length == 0)
                 return fileName;
             string ext = Path.GetExtension(fileName);
-            string filename = Path.GetFileNameWithoutExtension(fileName);
+            string baseName = Path.GetFileNameWithoutExtension(fileName);
 
             foreach (string s in array)
             {
-                filename = filename.Replace(s, String.Empty);
+                baseName = baseName.Replace(s, String.Empty);
             }
             // A name made only of removed characters, such as "##.pdf", becomes "1.pdf" so the
             // file still has a base name.
-            if( String.IsNullOrEmpty(filename))
+            if( String.IsNullOrEmpty(baseName))
             {
-               filename = "1";
+               baseName = "1";
             }
-            fileName = filename + ext;
+            fileName = baseName + ext;
             return fileName;
         }
         #endregion

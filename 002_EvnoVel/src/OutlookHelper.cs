@@ -144,10 +144,10 @@ namespace EvnoVel
                 else
                 {
                     //If Norroro Id is null or Outlook has no matched contacts with norroroid,we would search with first name,last name,comapny and email
-                    string permutationOfANamePhrase = node.GetAttribute("firstname").ToString() + node.GetAttribute("lastname").ToString() + node.GetAttribute("companyname").ToString() + node.GetAttribute("emailaddress").ToString();
-                    if (contactItemPropertyTable.Count > 0 && contactItemPropertyTable.Contains(permutationOfANamePhrase))
+                    string nameCompanyEmailKey = node.GetAttribute("firstname").ToString() + node.GetAttribute("lastname").ToString() + node.GetAttribute("companyname").ToString() + node.GetAttribute("emailaddress").ToString();
+                    if (contactItemPropertyTable.Count > 0 && contactItemPropertyTable.Contains(nameCompanyEmailKey))
                     {
-                        item = GetContactByID(contactItemPropertyTable[permutationOfANamePhrase].ToString());
+                        item = GetContactByID(contactItemPropertyTable[nameCompanyEmailKey].ToString());
                     }
                     if (item != null)
                     {
@@ -302,15 +302,15 @@ namespace EvnoVel
                     try
                     {
                         logger.BasicLog("Hit on item property name.");
-                        string permutationOfANamePhrase = firstName + lastName + companyName + email1Address;
+                        string nameCompanyEmailKey = firstName + lastName + companyName + email1Address;
                         // The check keeps the first contact for a key; later contacts with the
                         // same key are not added.
-                        if (contactItemPropertyTable[permutationOfANamePhrase] == null)
+                        if (contactItemPropertyTable[nameCompanyEmailKey] == null)
                         {
                             logger.ExtendLog("Add Hashtable. Table count: " + (contactItemPropertyTable.Count).ToString());
-                            logger.ExtendLog("Adding key: " + permutationOfANamePhrase);
+                            logger.ExtendLog("Adding key: " + nameCompanyEmailKey);
                             logger.ExtendLog("Adding value: " + item.EntryID);
-                            contactItemPropertyTable.Add(permutationOfANamePhrase, item.EntryID);
+                            contactItemPropertyTable.Add(nameCompanyEmailKey, item.EntryID);
                             logger.ExtendLog("Add Hashtable. Table count: " + (contactItemPropertyTable.Count).ToString());
                         }
                     }
@@ -385,9 +385,9 @@ namespace EvnoVel
             if (updatedItems.Count > 0)
             {
                 logger.ExtendLog("updatedItems count: " + updatedItems.Count);
-                string titleSign = "Updating {0} of {1} Item(s).";
+                string message = "Updating {0} of {1} Item(s).";
                 int newItems = 0;
-                WELLERIOManager.ProgressRun.Reset(updatedItems.Count, titleSign);
+                WELLERIOManager.ProgressRun.Reset(updatedItems.Count, message);
                 WELLERIOManager.ProgressRun.Show();
 
                 // Only changed or new nodes are written, and UpdateCalendarItem saves each one. A
@@ -470,8 +470,8 @@ namespace EvnoVel
                 item.Save();
                 WELLERIOManager.ProgressRun.Step();
 
-                string nameFlag = !string.IsNullOrEmpty(item.FullName) ? item.FullName.ToString() : string.Empty;
-                logger.BasicLog("Saved the following Contact: Contact ID: " + item.UserProperties["ATConContactID"].Value + " FullName: " + nameFlag);
+                string fullName = !string.IsNullOrEmpty(item.FullName) ? item.FullName.ToString() : string.Empty;
+                logger.BasicLog("Saved the following Contact: Contact ID: " + item.UserProperties["ATConContactID"].Value + " FullName: " + fullName);
             }
 
             WELLERIOManager.ProgressRun.Hide();
@@ -714,9 +714,9 @@ namespace EvnoVel
                                 // occurrences inside now..endTime with the master's subject are
                                 // exported.
                                 DateTime startTime = parentItem.Start > nowTime ? nowTime : parentItem.Start;
-                                DateTime endTime2 = parentItem.End < endTime ? endTime : parentItem.End;
+                                DateTime searchEndTime = parentItem.End < endTime ? endTime : parentItem.End;
 
-                                string filter = "[End]>='" + startTime.ToString("g") + "' AND [Start]<='" + endTime2.ToString("g") + "'";
+                                string filter = "[End]>='" + startTime.ToString("g") + "' AND [Start]<='" + searchEndTime.ToString("g") + "'";
                                 Outlook.Items items = (app.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar)).Items.Restrict(filter);
                                 items.Sort("[Start]", false);
                                 items.IncludeRecurrences = true;
@@ -1202,7 +1202,7 @@ namespace EvnoVel
 
             bool calItemType = "1".Equals(WELLERIOManager.ConfigInfo.GetAttribute("CalItemType"));
 
-            bool logDataType = !IsPropteryNullOrEmpty(item.UserProperties["ATActionType"]);
+            bool actionTypeFlag = !IsPropteryNullOrEmpty(item.UserProperties["ATActionType"]);
 
             #region Reset attribute
 
@@ -1272,20 +1272,20 @@ namespace EvnoVel
         private static Hashtable LoadMappingConfig(XmlDomHelper helper, string path)
         {
             // import mapping
-            DomNode Inode = helper.ReadNode<DomNode>(path);
-            Hashtable importMap = new Hashtable();
+            DomNode mappingNode = helper.ReadNode<DomNode>(path);
+            Hashtable map = new Hashtable();
             // Each attribute name of the config node is an Outlook property name, and its value is
             // the name of the service field. A missing node gives an empty map, so that direction
             // maps nothing.
-            if (Inode != null && Inode.GetAttributes().Count > 0)
+            if (mappingNode != null && mappingNode.GetAttributes().Count > 0)
             {
-                foreach (string key in Inode.GetAttributes())
+                foreach (string key in mappingNode.GetAttributes())
                 {
-                    importMap.Add(key, Inode.GetAttribute(key));
+                    map.Add(key, mappingNode.GetAttribute(key));
                 }
             }
 
-            return importMap;
+            return map;
         }
     }
 }

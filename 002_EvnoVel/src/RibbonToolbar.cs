@@ -157,7 +157,7 @@ namespace EvnoVel
       string key = menu.GetAttribute("Name");
       string strUrl = menu.GetAttribute("ConnectUrl");
       string ischange = menu.GetAttribute("DisplayChangedOnContextSwitch");
-      string dirilymail = menu.GetAttribute("DisplayInMailInspector");
+      string displayInMailInspector = menu.GetAttribute("DisplayInMailInspector");
       if (!string.IsNullOrEmpty(strUrl))
       {
         if (Constant.MenuLinkTable.Contains(strUrl))
@@ -176,9 +176,9 @@ namespace EvnoVel
       _menuControlTable.Add(key, menu);
 
       // int.Parse throws on non-numeric values; equal numbers on two menus make Add throw.
-      if (!string.IsNullOrEmpty(dirilymail) && int.Parse(dirilymail) >= 1)
+      if (!string.IsNullOrEmpty(displayInMailInspector) && int.Parse(displayInMailInspector) >= 1)
       {
-        ThisAddIn.ToolbarItemsTableForReadMail.Add(int.Parse(dirilymail), menu);
+        ThisAddIn.ToolbarItemsTableForReadMail.Add(int.Parse(displayInMailInspector), menu);
       }
     }
 

@@ -538,8 +538,8 @@ namespace EvnoVel
                 {
                     for (int ndx = 0; ndx < matches.Count; ndx++)
                     {
-                        string[] tem = Regex.Split(matches[ndx].Value, "\"", RegexOptions.IgnoreCase);
-                        loginInfo.Add(tem[1].ToString(), tem[3].ToString());
+                        string[] parts = Regex.Split(matches[ndx].Value, "\"", RegexOptions.IgnoreCase);
+                        loginInfo.Add(parts[1].ToString(), parts[3].ToString());
                     }
                     if (loginInfo["addresstouse"].ToString().Length > 4)
                     {
@@ -1369,18 +1369,18 @@ namespace EvnoVel
                 }
                 if (!string.IsNullOrEmpty(ConfigInfo.GetAttribute("CalRefInterval")) && ConfigInfo.GetAttribute("CalRefInterval").Equals(Constant.IsEnable) && DateTime.Now > DateNextApptImportDate && !IsItemProcess)
                 {
-                    DateTime now1 = DateTime.Now;
-                    DateTime start = Utils.GetCalendarImportStartDate(now1);
-                    DateTime end = Utils.GetCalendarImportEndDate(now1);
+                    DateTime now = DateTime.Now;
+                    DateTime start = Utils.GetCalendarImportStartDate(now);
+                    DateTime end = Utils.GetCalendarImportEndDate(now);
                     ThisAddIn.GetDataRequestType = Constant.RequestSystem;
 
                     ImportCalendarItems(CalendarItemUrl, start, end);
                 }
                 else if (!IsItemProcess && IsSyncCalendarItem)
                 {
-                    DateTime now1 = DateTime.Now;
-                    DateTime start = Utils.GetCalendarImportStartDate(now1);
-                    DateTime end = Utils.GetCalendarImportEndDate(now1);
+                    DateTime now = DateTime.Now;
+                    DateTime start = Utils.GetCalendarImportStartDate(now);
+                    DateTime end = Utils.GetCalendarImportEndDate(now);
                     ThisAddIn.GetDataRequestType = Constant.RequestSystem;
 
                     ImportCalendarItems(CalendarItemUrl, start, end);

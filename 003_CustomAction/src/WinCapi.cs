@@ -32,6 +32,6 @@ namespace CustomAction
             );
 
         [DllImport("crypt32.dll", SetLastError = true)]
-        public static extern bool CertFreeCertificateContext(IntPtr hCertStore);
+        public static extern bool CertFreeCertificateContext(IntPtr pCertContext);
     }
 }
