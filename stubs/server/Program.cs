@@ -25,10 +25,10 @@ namespace NorroroServer
     {
         public HttpListenerContext Ctx;
         public string Path;
-        public NameValueCollection F = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+        public NameValueCollection Fields = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
         public byte[] Body;
         public string User, Action = "", Detail = "";
-        public string Q(string name) { return F[name] ?? string.Empty; }
+        public string Q(string name) { return Fields[name] ?? string.Empty; }
         public bool IsPost { get { return Ctx.Request.HttpMethod == "POST"; } }
         public string Root { get { return Ctx.Request.Url.GetLeftPart(UriPartial.Authority); } }
     }
@@ -36,7 +36,7 @@ namespace NorroroServer
     /// <summary>Outcome of a credential check.</summary>
     class Check
     {
-        public XElement U;
+        public XElement User;
         public bool Valid, Locked, SecondFactor, Sso, PasswordChange;
         public string AddressToUse = string.Empty, Outcome;
     }
@@ -106,20 +106,20 @@ namespace NorroroServer
 
         static void Handle(Req r)
         {
-            HttpListenerRequest q = r.Ctx.Request;
-            string raw = q.RawUrl;
+            HttpListenerRequest request = r.Ctx.Request;
+            string raw = request.RawUrl;
             int mark = raw.IndexOf('?');
             r.Path = mark < 0 ? raw : raw.Substring(0, mark);
             // The add-in's default URLs carry "&amp;" between their parameters.
-            AddFields(r.F, mark < 0 ? string.Empty : raw.Substring(mark + 1).Replace("&amp;", "&"));
+            AddFields(r.Fields, mark < 0 ? string.Empty : raw.Substring(mark + 1).Replace("&amp;", "&"));
             using (MemoryStream body = new MemoryStream())
             {
-                q.InputStream.CopyTo(body);
+                request.InputStream.CopyTo(body);
                 r.Body = body.ToArray();
             }
-            if ((q.ContentType ?? string.Empty).IndexOf("multipart", StringComparison.OrdinalIgnoreCase) < 0)
+            if ((request.ContentType ?? string.Empty).IndexOf("multipart", StringComparison.OrdinalIgnoreCase) < 0)
             {
-                AddFields(r.F, Encoding.UTF8.GetString(r.Body));
+                AddFields(r.Fields, Encoding.UTF8.GetString(r.Body));
             }
 
             string page = r.Path.Substring(r.Path.LastIndexOf('/') + 1);
@@ -155,18 +155,18 @@ namespace NorroroServer
         {
             Check c = new Check();
             string name = r.Q("username");
-            c.U = Users().Elements("user").FirstOrDefault(u => Attr(u, "name").Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (c.U == null) c.Outcome = "refused unknown user";
-            else if (Flag(c.U, "locked", false)) { c.Locked = true; c.Outcome = "refused account locked"; }
-            else if (Flag(c.U, "sso", false)) { c.Sso = true; c.Outcome = "refused single sign-on required"; }
-            else if (Attr(c.U, "password") != r.Q("password")) c.Outcome = "refused bad password";
-            else if (Attr(c.U, "zone") != string.Empty && !Attr(c.U, "zone").Equals(r.Ctx.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
+            c.User = Users().Elements("user").FirstOrDefault(u => Attr(u, "name").Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (c.User == null) c.Outcome = "refused unknown user";
+            else if (Flag(c.User, "locked", false)) { c.Locked = true; c.Outcome = "refused account locked"; }
+            else if (Flag(c.User, "sso", false)) { c.Sso = true; c.Outcome = "refused single sign-on required"; }
+            else if (Attr(c.User, "password") != r.Q("password")) c.Outcome = "refused bad password";
+            else if (Attr(c.User, "zone") != string.Empty && !Attr(c.User, "zone").Equals(r.Ctx.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
             {
-                c.AddressToUse = Attr(c.U, "zone");
+                c.AddressToUse = Attr(c.User, "zone");
                 c.Outcome = "zone switch to " + c.AddressToUse;
             }
-            else if (Flag(c.U, "passwordChange", false)) { c.PasswordChange = true; c.Outcome = "refused password change required"; }
-            else if (Attr(c.U, "otp") != string.Empty && r.Q("secondFactor") != Attr(c.U, "otp"))
+            else if (Flag(c.User, "passwordChange", false)) { c.PasswordChange = true; c.Outcome = "refused password change required"; }
+            else if (Attr(c.User, "otp") != string.Empty && r.Q("secondFactor") != Attr(c.User, "otp"))
             {
                 c.SecondFactor = true;
                 c.Outcome = r.Q("secondFactor") == string.Empty ? "secondFactor required" : "refused secondFactor bad";
@@ -174,9 +174,9 @@ namespace NorroroServer
             else
             {
                 c.Valid = true;
-                c.Outcome = Attr(c.U, "otp") != string.Empty ? "secondFactor ok" : string.Empty;
+                c.Outcome = Attr(c.User, "otp") != string.Empty ? "secondFactor ok" : string.Empty;
             }
-            if (c.U != null) r.User = Attr(c.U, "name"); else if (name != string.Empty) r.User = name;
+            if (c.User != null) r.User = Attr(c.User, "name"); else if (name != string.Empty) r.User = name;
             return c;
         }
 
@@ -184,7 +184,7 @@ namespace NorroroServer
         static string LoginJson(Check c)
         {
             XElement users = Users();
-            XElement u = c.U ?? new XElement("user");
+            XElement u = c.User ?? new XElement("user");
             bool otpEmailed = c.SecondFactor && Flag(u, "otpEmailed", false);
             return "{" + string.Join(",", new[]
             {
@@ -217,7 +217,7 @@ namespace NorroroServer
             if (c.Valid) StartSession(r);
             r.Action = c.Valid ? "login ok" : "login";
             r.Detail = (c.Outcome + " legacy moduleenabled=N").Trim();
-            XElement u = c.U ?? new XElement("user"), users = Users();
+            XElement u = c.User ?? new XElement("user"), users = Users();
             StringBuilder b = new StringBuilder();
             Action<string, string> input = (n, v) => b.Append("<input type=\"hidden\" name=\"").Append(n).Append("\" value=\"").Append(v).Append("\">\n");
             input("validlogin", c.Valid ? "Y" : "N");
@@ -336,7 +336,7 @@ namespace NorroroServer
                 return;
             }
             // A code just given starts a new session, which replaces any the browser held.
-            string id = r.F[SessionCookie] ?? SessionId(r);
+            string id = r.Fields[SessionCookie] ?? SessionId(r);
             Send(r, Page("Single Sign-On", "<p>Signed in as " + H(r.User) + ".</p>" + Hidden(SessionCookie, id) + Hidden("cookies", SessionCookie + "=" + id)));
         }
 
@@ -347,7 +347,7 @@ namespace NorroroServer
             r.User = SessionUser(r);
             if (r.User != null)
             {
-                c.U = Users().Elements("user").FirstOrDefault(u => Attr(u, "name") == r.User);
+                c.User = Users().Elements("user").FirstOrDefault(u => Attr(u, "name") == r.User);
                 c.Valid = true;
             }
             r.Detail = (c.Valid ? "ok" : "refused no session") + " moduleenabled=N";
@@ -358,7 +358,7 @@ namespace NorroroServer
         {
             Cookie cookie = r.Ctx.Request.Cookies[SessionCookie];
             // The add-in's browser posts its cookies as form fields.
-            return cookie != null && cookie.Value != string.Empty ? cookie.Value : r.F[SessionCookie];
+            return cookie != null && cookie.Value != string.Empty ? cookie.Value : r.Fields[SessionCookie];
         }
 
         static string SessionUser(Req r)
@@ -379,7 +379,7 @@ namespace NorroroServer
         {
             string id = Guid.NewGuid().ToString("N");
             sessions[id] = r.User;
-            r.F[SessionCookie] = id;
+            r.Fields[SessionCookie] = id;
             r.Ctx.Response.Headers.Add("Set-Cookie", SessionCookie + "=" + id + "; path=/");
         }
 
@@ -656,9 +656,9 @@ namespace NorroroServer
             }
             // The posted fields (a mail's Subject, Body, Sender, Emadd...) are shown back as inputs.
             StringBuilder fields = new StringBuilder();
-            foreach (string key in r.F.AllKeys.Where(k => k != null && !new[] { "username", "password", "version", SessionCookie }.Contains(k, StringComparer.OrdinalIgnoreCase)))
+            foreach (string key in r.Fields.AllKeys.Where(k => k != null && !new[] { "username", "password", "version", SessionCookie }.Contains(k, StringComparer.OrdinalIgnoreCase)))
             {
-                fields.Append("<p>").Append(H(key)).Append(": <input type=\"text\" id=\"").Append(H(key)).Append("\" name=\"").Append(H(key)).Append("\" value=\"").Append(H(r.F[key])).Append("\" /></p>");
+                fields.Append("<p>").Append(H(key)).Append(": <input type=\"text\" id=\"").Append(H(key)).Append("\" name=\"").Append(H(key)).Append("\" value=\"").Append(H(r.Fields[key])).Append("\" /></p>");
             }
             r.Detail = r.Detail == string.Empty ? "shown" : r.Detail;
             Send(r, Page(title, "<p>Signed in as " + H(r.User) + ".</p>" + fields));

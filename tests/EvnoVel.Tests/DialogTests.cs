@@ -233,7 +233,7 @@ namespace EvnoVel.Tests
                 outlook.Click("Norroro/Home");
                 outlook.Click("Menu Bar/Norroro/Options...");
                 // Closed before About opens, which as a modal dialog would disable it.
-                AddInFixture.WaitFor(() => outlook.Open() == 0, "Options to close");
+                AddInFixture.WaitFor(() => outlook.OpenForms() == 0, "Options to close");
                 outlook.Click("Menu Bar/Norroro/About...");
                 Assert.Equal(new[] { "Options", "About" }, outlook.Dialogs.Skip(1));
 
@@ -464,7 +464,7 @@ namespace EvnoVel.Tests
         /// <summary>
         /// A config menu (shown in menu and toolbar) with its other tags and child menus.
         /// </summary>
-        private static string M(string name, string level, string tags, params string[] children)
+        private static string MenuXml(string name, string level, string tags, params string[] children)
         {
             return "<Menu><Name>" + name + "</Name><Caption>" + name + "</Caption>" + (level == null ? string.Empty : "<MenuLevel>" + level + "</MenuLevel>") + "<DisplayInMenu>1</DisplayInMenu><DisplayInToolbar>1</DisplayInToolbar><Visible>1</Visible><DisplayType>0</DisplayType>" + tags + string.Concat(children) + "</Menu>";
         }
@@ -479,7 +479,7 @@ namespace EvnoVel.Tests
         [Fact]
         public void RibbonToolbarRegistersLevelTwoAndThreeMenusWithTheirLinksAndReadMailNumbers()
         {
-            List<Menu> menus = Menus(M("Top", "1", string.Empty, M("Child", "2", "<ConnectUrl>Home</ConnectUrl><DisplayChangedOnContextSwitch>1</DisplayChangedOnContextSwitch>" + string.Format(ReadMail, 2)), M("Pop", "2", string.Empty, M("Leaf &amp; Co", "3", "<ConnectUrl>/own.asp</ConnectUrl>" + string.Format(ReadMail, 1)), M("Other", "3", string.Empty))) + M("NoLevel", null, string.Empty, M("Under", "2", string.Empty)));
+            List<Menu> menus = Menus(MenuXml("Top", "1", string.Empty, MenuXml("Child", "2", "<ConnectUrl>Home</ConnectUrl><DisplayChangedOnContextSwitch>1</DisplayChangedOnContextSwitch>" + string.Format(ReadMail, 2)), MenuXml("Pop", "2", string.Empty, MenuXml("Leaf &amp; Co", "3", "<ConnectUrl>/own.asp</ConnectUrl>" + string.Format(ReadMail, 1)), MenuXml("Other", "3", string.Empty))) + MenuXml("NoLevel", null, string.Empty, MenuXml("Under", "2", string.Empty)));
             RibbonToolbar toolbar = new RibbonToolbar();
             try
             {
@@ -500,7 +500,7 @@ namespace EvnoVel.Tests
         [Fact]
         public void CommandToolbarBuildsLevelsHotButtonSlotsAndReadMailNumbers()
         {
-            List<Menu> menus = Menus(M("Top", "1", string.Empty, M("A", "2", string.Format(Hot, 1)), M("Pop", "2", string.Empty, M("B", "3", string.Format(Hot, 2) + string.Format(ReadMail, 2)), M("C", "3", string.Format(Hot, 4) + string.Format(ReadMail, 1) + "<ConnectUrl>Home</ConnectUrl>"), M("D", "3", string.Format(Hot, 9)))));
+            List<Menu> menus = Menus(MenuXml("Top", "1", string.Empty, MenuXml("A", "2", string.Format(Hot, 1)), MenuXml("Pop", "2", string.Empty, MenuXml("B", "3", string.Format(Hot, 2) + string.Format(ReadMail, 2)), MenuXml("C", "3", string.Format(Hot, 4) + string.Format(ReadMail, 1) + "<ConnectUrl>Home</ConnectUrl>"), MenuXml("D", "3", string.Format(Hot, 9)))));
             CommandBars bars = fixture.Application.ActiveExplorer().CommandBars;
             CommandToolbar toolbar = new CommandToolbar();
             try
@@ -789,7 +789,7 @@ namespace EvnoVel.Tests
         /// <summary>
         /// The number of forms open.
         /// </summary>
-        public int Open()
+        public int OpenForms()
         {
             return OnUi(() => Application.OpenForms.Cast<Form>().Count(f => f.Visible && !(f is FrmProgressBar)));
         }

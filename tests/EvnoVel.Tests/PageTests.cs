@@ -457,11 +457,11 @@ namespace EvnoVel.Tests
         [Fact]
         public void UploadBodyIsMultipartWithTheFieldsThenTheFile()
         {
-            string file = Path.Combine(fixture.Folder, "notes.zip"), n = Environment.NewLine, b = "-----------------------------7d93301b110cb8";
+            string file = Path.Combine(fixture.Folder, "notes.zip"), newLine = Environment.NewLine, boundary = "-----------------------------7d93301b110cb8";
             File.WriteAllText(file, "PK zip");
-            Func<string, string, string> part = (name, value) => b + n + "Content-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + value + n;
+            Func<string, string, string> part = (name, value) => boundary + newLine + "Content-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + value + newLine;
             Assert.Equal(part("parentObjectId", "101") + part("destinationType", "Ticket") + part("publishStatus", "2") + part("zipped", "True")
-                + b + n + "Content-Disposition: form-data; name=\"notes.zip\"; filename=\"notes.zip\"" + n + "Content-Type: application/upload\r\n\r\nPK zip" + n + b + "--" + n,
+                + boundary + newLine + "Content-Disposition: form-data; name=\"notes.zip\"; filename=\"notes.zip\"" + newLine + "Content-Type: application/upload\r\n\r\nPK zip" + newLine + boundary + "--" + newLine,
                 Encoding.UTF8.GetString(new HttpRequest().GetPostedData(file, true, "101", "Ticket", "2")));
         }
 

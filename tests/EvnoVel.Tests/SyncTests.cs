@@ -202,7 +202,7 @@ namespace EvnoVel.Tests
         [Fact]
         public void CalendarTimerImportsAgainOnceTheNextDateHasPassedAndNotOffline()
         {
-            Detect("100");
+            DetectInterval("100");
             try
             {
                 // CalRefInterval goes back to 0 before Outlook is online again, so that a tick
@@ -232,7 +232,7 @@ namespace EvnoVel.Tests
             {
                 WELLERIOManager.EnableCalendarAutoImportTimer(false);
                 Offline(false);
-                Detect("60000");
+                DetectInterval("60000");
             }
         }
 
@@ -498,7 +498,7 @@ namespace EvnoVel.Tests
             fixture.AddIn.LoadMenu();
         }
 
-        private static void Detect(string interval)
+        private static void DetectInterval(string interval)
         {
             DomNode node = new DomNode();
             node.SetAttribute("detectInterval", interval);
