@@ -82,7 +82,7 @@ namespace EvnoVel
 
                 // Every status except the three above also reaches this point. Only Ok has set
                 // IsSecondFactorAuthorized to true, and callers read it after the dialog closes.
-                this.Dispose();
+                this.DialogResult = DialogResult.OK;
             }
             catch (Exception exc)
             {

@@ -181,6 +181,11 @@ namespace EvnoVel.Tests
                 outlook.Relogin();
                 Assert.Equal(new[] { "OTP Token" }, outlook.Dialogs.Skip(4));
                 Assert.True(outlook.Disabled);
+
+                // A window open before the dialog takes clicks again after the dialog's OK.
+                outlook.Answer("textBoxOtpToken=246810", "OK");
+                Assert.True(outlook.ReloginWithExplorerOpen());
+                Assert.Contains(NoLicensed, outlook.Dialogs.Last());
             }, "OK", "textBoxOtpToken=13579", "OK", "textBoxOtpToken=246810", "OK");
         }
 
@@ -726,6 +731,22 @@ namespace EvnoVel.Tests
         public void Relogin()
         {
             OnUi(() => ThisAddIn.WellerioManager.Init_WELLERIO());
+        }
+
+        /// <summary>
+        /// The start-up's login again with the explorer shown as the host shows it; whether the
+        /// explorer is enabled after it.
+        /// </summary>
+        public bool ReloginWithExplorerOpen()
+        {
+            return OnUi(() =>
+            {
+                Form explorer = new ExplorerForm(host);
+                seen.Add(explorer);
+                explorer.Show();
+                ThisAddIn.WellerioManager.Init_WELLERIO();
+                return explorer.Enabled;
+            });
         }
 
         public void Quit()
